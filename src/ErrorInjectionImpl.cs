@@ -26,7 +26,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// </summary>
         private static readonly char[] splitRules = new char[] { '=', '.' };
         /// <summary>
-        /// Allowed error codes per commodity. Every commodity other than None that parses from the
+        /// Allowed error codes per commodity. Every commodity other than Unknown that parses from the
         /// config must have an entry here, or the lookup in ParseErrorConfig throws
         /// KeyNotFoundException and the whole load stops in the outer catch.
         /// </summary>
@@ -170,8 +170,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 isValid = false;
             }
 
-            // A None commodity skips the code check, so any error code is accepted for it.
-            if (commodity != CommodityType.None && !_commodityErrorCodes[commodity].Contains(eInfo.ErrorCode))
+            // An Unknown commodity skips the code check, so any error code is accepted for it.
+            if (commodity != CommodityType.Unknown && !_commodityErrorCodes[commodity].Contains(eInfo.ErrorCode))
             {
                 Logger.Error("LoadErrorInjectionData : Config: [" + line + "] Invalid error code is configured for this script" + Environment.NewLine);
                 isValid = false;

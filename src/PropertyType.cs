@@ -78,6 +78,11 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         [Description("Single")]
         Float,
         /// <summary>
+        /// Several values
+        /// </summary>
+        [Description("MultiString")]
+        MultiString,
+        /// <summary>
         /// Maintains the maximum count
         /// </summary>
         [Description("Maintains the maximum count")]

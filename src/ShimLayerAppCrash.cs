@@ -3,7 +3,6 @@ using Torritix.TechHub.Client.Instrumentation;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.Identifiers;
-using Google.Protobuf.WellKnownTypes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -229,8 +228,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             Logger.Debug($"CollateBiosIqData processing {itemId}");
 
-            BiosIqEvent data = new BiosIqEvent() { ItemId = itemId, EventName = biosIqProtoMessage.EventName, Type = biosIqProtoMessage.Type,
-                ScenarioName = biosIqProtoMessage.ScenarioName, Source = biosIqProtoMessage.Source, Cat = biosIqProtoMessage.Cat, Priority = biosIqProtoMessage.Priority,
+            BiosIqEvent data = new BiosIqEvent() { ItemId = itemId, EventName = biosIqProtoMessage.EventName, Type = (BiosIqEvent.EventType)biosIqProtoMessage.Type,
+                ScenarioName = biosIqProtoMessage.ScenarioName, Source = biosIqProtoMessage.Source, Cat = (BiosIqEvent.CategoryType)biosIqProtoMessage.Cat, Priority = (BiosIqEvent.PriorityType)biosIqProtoMessage.Priority,
                 LogTime = biosIqProtoMessage.LogTime.ToDateTime(), IsMfgTelemetry = biosIqProtoMessage.IsMfgTelemetry, ScenarioData = new List<ScenarioData>()
             };
 

@@ -5,7 +5,6 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.SupportAssist.Client.Utilities;
-using DiscreteDataType;
 using Torritix.SupportAssist.Client.Logger;
 
 
@@ -417,7 +416,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 try
                 {
-                    _shimLayerAppCrash.EnumerateRequiredType(enumType: DiscreteDataType.DiscreteDataType.Bsod, startDateTime, cancellationToken);
+                    _shimLayerAppCrash.EnumerateRequiredType(DiscreteDataType.Bsod, startDateTime, cancellationToken);
                 }
                 catch (Exception ex) {
                     Logger.Error("GetBsodInfoAsync : Error occured while processing Discrete Inventory records." + ex.ToString()+ " ");
@@ -580,7 +579,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     // are then filtered back to the requested window below. For example, a start
                     // on day 100 enumerates from day 40, but only events between day 100 and the
                     // end time are returned.
-                    _shimLayerAppCrash.EnumerateRequiredType(enumType: DiscreteDataType.DiscreteDataType.BiosIqEventData, startDateTime.Subtract(TimeSpan.FromDays(60)), cancellationToken);
+                    _shimLayerAppCrash.EnumerateRequiredType(DiscreteDataType.BiosIqEventData, startDateTime.Subtract(TimeSpan.FromDays(60)), cancellationToken);
                 }
                 catch (Exception ex)
                 {

@@ -1,14 +1,11 @@
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.TechHub.Client.Instrumentation;
-using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Diagnostics.Client;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Metadata;
-using UIEngine;
 using Google.Protobuf;
 using Google.Protobuf.Reflection;
 using System.Threading.Tasks;

@@ -8,16 +8,12 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Torritix.SupportAssist.Client.Comm.DeviceData;
 using Google.Protobuf;
 using Google.Protobuf.Collections;
 using Google.Protobuf.Reflection;
 using Torritix.TechHub.Client.Diagnostics;
 using Torritix.TechHub.Client.Instrumentation;
-using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Diagnostics;
-using Torritix.TechHub.Instrumentation;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
@@ -618,7 +614,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// <summary>
         /// Converts Item ID in to string format, If IsAll, the value will be empty string
         /// </summary>
-        internal static string ConvertToString(ItemId id) => id.IsAll ? string.Empty : id.ToString();
+        internal static string ConvertToString(this ItemId id) => id.IsAll ? string.Empty : id.ToString();
 
         internal static void CollateData(Type type, IMessage message, string itemId)
         {

@@ -1,13 +1,9 @@
 using System.Diagnostics;
-using Torritix.Client.Framework.Enums;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.SupportAssist.Client.ServiceRegistry;
-using Torritix.SupportAssist.DCF.Interfaces;
 using Torritix.TechHub.Client.Diagnostics;
 using Torritix.TechHub.Client.Instrumentation;
-using Torritix.TechHub.Diagnostics;
-using Torritix.TechHub.Instrumentation;
 using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Exceptions.Configuration;

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.SupportAssist.Client.ServiceRegistry;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Diagnostics.Sdk;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
 using Result = Torritix.TechHub.DiagnosticResults.ResultType;
@@ -320,7 +319,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         var test = ErrorInjectionImpl.errorInjectionData.FirstOrDefault(errInject => errInject.Key.Equals(percent.TestName, StringComparison.OrdinalIgnoreCase));
                         if (test.Key != null)
                         {
-                            percent.Result = test.Value.Result;
+                            percent.Result = (ResultType)test.Value.Result;
                             percent.ResultKey = Enum.GetName(test.Value.Result);
                             percent.StatusCode = test.Value.ErrorCode;
                         }
@@ -332,7 +331,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     percent.OverallProgress ??= 0;
                     percent.TestKey ??= string.Empty;
                     percent.DeviceId ??= string.Empty;
-                    percent.IsDiagnosticCompleted ??= percent.Result == Result.Completed;
+                    percent.IsDiagnosticCompleted ??= percent.Result == ResultType.Completed;
 
                     if (!_isDerivedScriptRunning)
                     {
@@ -455,9 +454,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
         private static Result ConvertType(ResultType resultType)
         {
-            // Maps InvalidResult to the alias's InvalidResult; every other value passes through
-            // unchanged.
-            return resultType == ResultType.InvalidResult ? Result.InvalidResult : resultType;
+            // Maps InvalidResult to the project's InvalidResult; every other value is cast by its
+            // number, which the two enums share.
+            return resultType == ResultType.InvalidResult ? Result.InvalidResult : (Result)resultType;
         }
 
         private static void UpdateStatusIfCompleted(ProgressUpdate percent, DiagnosticProgress diagProgress)
