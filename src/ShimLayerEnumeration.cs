@@ -267,10 +267,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 }
 
                 // A partial run takes only the first two OS types (SecurityProductInfo and
-                // StartupSettingInfo) and drops the last eight static and the last two dynamic
+                // StartupSettingInfo) and drops the last six static and the last two dynamic
                 // types; a full run takes every list whole.
                 EnumerateOS(force, isFullEnumeration ? _availableOSDataTypeList : _availableOSDataTypeList.Take(2), cs);
-                EnumerateGenericDatatypes(force, isFullEnumeration ? _availableDataTypeList : _availableDataTypeList.SkipLast(8), cs);
+                EnumerateGenericDatatypes(force, isFullEnumeration ? _availableDataTypeList : _availableDataTypeList.SkipLast(6), cs);
                 EnumerateGenericDatatypes(force, isFullEnumeration ? _availableDynamicDataTypeList : _availableDynamicDataTypeList.SkipLast(2), cs);
 
                 // These fixed entries are added with Add, which throws if the keys already exist;
