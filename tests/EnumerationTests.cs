@@ -1,0 +1,105 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+
+namespace Torritix.SupportAssist.Client.ShimLayer.Tests;
+
+public class EnumerationTests
+{
+    private sealed class Recorder<T> : IProgress<T>
+    {
+        public ConcurrentQueue<T> Reports { get; } = new();
+        public void Report(T value) => Reports.Enqueue(value);
+    }
+
+    private static EnumerationData Find(EnumerationData device, string itemId) =>
+        device.DeviceItemId == itemId ? device : device.Devices?.Select(child => Find(child, itemId)).FirstOrDefault(found => found != null);
+
+    private static FullSysInfoData Find(FullSysInfoData device, string itemId) =>
+        device.DeviceItemId == itemId ? device : device.Devices?.Select(child => Find(child, itemId)).FirstOrDefault(found => found != null);
+
+    [Fact]
+    public async Task EnumerateDevicesBuildsTheSystemTree()
+    {
+        await using var host = await TestHost.StartAsync();
+        var heartBeat = new Recorder<int>();
+
+        var system = Assert.Single(await host.Enumeration.EnumerateDevicesAsync(true, heartBeat, CancellationToken.None));
+
+        Assert.Equal("System", system.Name);
+        Assert.Equal("Torritix ProBook 14", system.Model);
+        Assert.NotEmpty(heartBeat.Reports);
+        Assert.Equal("7HX2QK3", Find(system, "OEM Info").Model);
+        var cpu = Find(system, "CPU_0");
+        Assert.Equal(["2.4 GHz"], cpu.Properties.Single(property => property.Key == "MaxQualifiedSpeed").Value);
+        Assert.Equal(["Core 0", "Core 1"], cpu.Devices.Select(core => core.Name));
+        Assert.All(cpu.Devices, core => Assert.Equal(CommodityType.CPUCore, core.DeviceType));
+        var disk = Find(system, "Disk_0");
+        Assert.Equal(CommodityType.HardDrive, disk.DeviceType);
+        Assert.Equal("C:", Assert.Single(disk.Devices).Name);
+        Assert.DoesNotContain(system.Devices, device => device.DeviceType == CommodityType.DrivePartition);
+        var operatingSystem = Find(system, "OperatingSystem");
+        Assert.Equal(["Software", "StartupSettingInfo"], operatingSystem.Devices.Select(device => device.DeviceItemId));
+        Assert.Equal("software_Firewall", Assert.Single(operatingSystem.Devices[0].Devices).DeviceItemId);
+        Assert.Equal(["VideoPorts", "UsbPort_0", "UsbStatus_0", "PCIExpress_0", "Cables_0"], system.Devices.TakeLast(5).Select(device => device.DeviceItemId));
+        // The network adapter is the PCI device it matches, and is not listed twice.
+        Assert.DoesNotContain(system.Devices, device => device.DeviceItemId == "Network_0");
+        Assert.Equal(CommodityType.WirelessLan, Find(system, "Network_0").DeviceType);
+        Assert.Contains("\"DescriptionKey\": \"idiag.system.description\"", system.SerializeData());
+    }
+
+    [Fact]
+    public async Task EnumerateDevicesWithoutSystemInformationIsEmpty()
+    {
+        string dataFile = Path.GetTempFileName();
+        File.WriteAllText(dataFile, """{ "Datatypes": { "CpuStaticInfo": [ { "ItemId": "CPU_0", "Value": { "Name": "CPU" } } ] } }""");
+        await using var host = await TestHost.StartAsync(dataFile);
+
+        Assert.Empty(await host.Enumeration.EnumerateDevicesAsync(true, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task EnumerateDevicesWhileOneRunsThrows()
+    {
+        await using var host = await TestHost.StartAsync();
+
+        var ex = await GatedInstrumentation.CallWhileRunningAsync(host, () => host.Enumeration.EnumerateDevicesAsync(true, null, CancellationToken.None));
+
+        Assert.Equal(ShimErrorCode.ProcessAlreadyRunning, ex.ErrorCode);
+    }
+
+    [Fact]
+    public async Task FullSysInfoHoldsDevicesSoftwareTestsAndAlerts()
+    {
+        await using var host = await TestHost.StartAsync();
+
+        var info = Assert.Single(await new ShimLayerFullSysInfo(host.Enumeration).GetFullSysInfoAsync(true, null, CancellationToken.None));
+
+        var system = Assert.Single(info.Devices);
+        Assert.All(system.Devices, device => Assert.Equal("System", device.ParentIndex));
+        Assert.Equal("CPU_0", Find(system, "Core 0").ParentIndex);
+        Assert.DoesNotContain(system.Devices, device => device.DeviceItemId == "OperatingSystem");
+        Assert.Equal("Windows 11 Pro", Assert.Single(info.OperatingSystemDetails.Softwares).SoftwareName);
+        Assert.Equal(["Microphone", "Pci", "Speaker", "Usb", "Wireless"], info.TestsDetails.Select(test => test.Name).Order());
+        Assert.Equal(["Wireless"], Find(system, "Network_0").ApplicableTest);
+        Assert.Null(Find(system, "CPU_0").ApplicableTest);
+        Assert.Equal(["AppError", "AppError", "AppHang", "Bsod", "Bsod", "UnexpectedShutdown"], info.AlertDetails.Select(alert => alert.Key).Order());
+        Assert.Equal(new DateTime(2026, 11, 22, 7, 9, 12), info.AlertDetails.Single(alert => alert.Key == "UnexpectedShutdown").Time.Text.ToUniversalTime());
+        var powerPlan = Find(system, "PowerPlan_Balanced");
+        var acMode = powerPlan.Properties.Single(property => property.Key == "ACMode");
+        Assert.Equal(["600", "1800", "100"], acMode.Properties.Select(property => property.Value.Single()));
+        Assert.DoesNotContain(powerPlan.Properties, property => property.Key == "SleepAfterSeconds");
+
+        using var json = JsonDocument.Parse(info.SerializeData());
+        Assert.Equal("System", json.RootElement.GetProperty("Devices")[0].GetProperty("Name").GetString());
+    }
+
+    [Theory]
+    [InlineData("Webcam_Front_Back_1", true)]
+    [InlineData("webcam_rear_back", true)]
+    [InlineData("Front_Webcam_Back", false)]
+    [InlineData("Webcam_Front", false)]
+    public void WebCamRegExMatchesNamesStartingWithWebcamAndHoldingBack(string name, bool matches)
+    {
+        Assert.Equal(matches, WebCamFix.WebCamRegEx().IsMatch(name));
+    }
+}

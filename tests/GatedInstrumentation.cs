@@ -1,0 +1,69 @@
+using System.Runtime.CompilerServices;
+using Torritix.TechHub.Client.Instrumentation;
+using Torritix.TechHub.Sdk.BaseClientSdk;
+using Torritix.TechHub.Sdk.Common.Identifiers;
+
+namespace Torritix.SupportAssist.Client.ShimLayer.Tests;
+
+/// <summary>
+/// Holds every collection at a gate until the test opens it, so that a job stays running while
+/// the test calls it again.
+/// </summary>
+internal sealed class GatedInstrumentation(IInstrumentationClientSdk inner) : IInstrumentationClientSdk
+{
+    private readonly TaskCompletionSource _gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource _reached = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    /// <summary>Completes once a collection waits at the gate.</summary>
+    public Task Reached => _reached.Task;
+
+    public void Open() => _gate.TrySetResult();
+
+    public event EventHandler<DtpAvailabilityEventArgs> DtpAvailabilityChanged
+    {
+        add => inner.DtpAvailabilityChanged += value;
+        remove => inner.DtpAvailabilityChanged -= value;
+    }
+
+    public Task InitializeAsync(ClientAppId clientAppId, CancellationToken cancellationToken) => inner.InitializeAsync(clientAppId, cancellationToken);
+
+    public Task<bool> UnregisterAsync(CancellationToken cancellationToken) => inner.UnregisterAsync(cancellationToken);
+
+    public Task<DtpStatus> GetDtpStatusAsync() => inner.GetDtpStatusAsync();
+
+    public async IAsyncEnumerable<StampedCollectionDatatypeItem> CollectDatatypeAsync(Type datatype, ItemId itemId, TimeSpan maxAge = default,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        _reached.TrySetResult();
+        await _gate.Task;
+        await foreach (var item in inner.CollectDatatypeAsync(datatype, itemId, maxAge, cancellationToken))
+        {
+            yield return item;
+        }
+    }
+
+    public IAsyncEnumerable<StampedCollectionDatatypeItem> RetrieveDataAsync(Type datatype, ItemId itemId, DateTimeOffset from, DateTimeOffset to, CancellationToken cancellationToken) =>
+        inner.RetrieveDataAsync(datatype, itemId, from, to, cancellationToken);
+
+    /// <summary>
+    /// Starts the job on another thread, waits until it is held at the gate, and returns the
+    /// exception that a second call of the job throws meanwhile. The gate is opened afterwards.
+    /// </summary>
+    public static async Task<ShimException> CallWhileRunningAsync(TestHost host, Func<Task> job)
+    {
+        var gated = new GatedInstrumentation(host.Instrumentation);
+        TestHost.UseInstrumentation(gated);
+        var first = Task.Run(job);
+        await gated.Reached.WaitAsync(TimeSpan.FromSeconds(30));
+        try
+        {
+            return await Assert.ThrowsAsync<ShimException>(job);
+        }
+        finally
+        {
+            gated.Open();
+            await first;
+            TestHost.UseInstrumentation(host.Instrumentation);
+        }
+    }
+}
