@@ -49,11 +49,12 @@ namespace Torritix.TechHub.Client.Instrumentation
         public async IAsyncEnumerable<StampedCollectionDatatypeItem> RetrieveDataAsync(Type datatype, ItemId itemId, DateTimeOffset from, DateTimeOffset to,
             [EnumeratorCancellation] CancellationToken cancellationToken)
         {
-            foreach (var item in GetItems(datatype, itemId).Where(item => item.TimeStamp >= from && item.TimeStamp <= to))
+            await foreach (var item in CollectDatatypeAsync(datatype, itemId, default, cancellationToken))
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                await Task.Yield();
-                yield return item;
+                if (item.TimeStamp >= from && item.TimeStamp <= to)
+                {
+                    yield return item;
+                }
             }
         }
 
