@@ -1,14 +1,15 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace Torritix.SupportAssist.Client.ShimLayer.Tests;
 
 public class EnumerationTests
 {
-    private sealed class Recorder<T> : IProgress<T>
+    /// <summary>Completes once the first heartbeat is reported.</summary>
+    private sealed class HeartBeatRecorder : IProgress<int>
     {
-        public ConcurrentQueue<T> Reports { get; } = new();
-        public void Report(T value) => Reports.Enqueue(value);
+        private readonly TaskCompletionSource _first = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Task First => _first.Task;
+        public void Report(int value) => _first.TrySetResult();
     }
 
     private static EnumerationData Find(EnumerationData device, string itemId) =>
@@ -21,13 +22,24 @@ public class EnumerationTests
     public async Task EnumerateDevicesBuildsTheSystemTree()
     {
         await using var host = await TestHost.StartAsync();
-        var heartBeat = new Recorder<int>();
+        var heartBeat = new HeartBeatRecorder();
+        // The enumeration is held at the gate until its first heartbeat has been reported.
+        var gated = new GatedInstrumentation(host.Instrumentation);
+        TestHost.UseInstrumentation(gated);
+        var enumeration = Task.Run(() => host.Enumeration.EnumerateDevicesAsync(true, heartBeat, CancellationToken.None));
+        try
+        {
+            await heartBeat.First.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            gated.Open();
+        }
 
-        var system = Assert.Single(await host.Enumeration.EnumerateDevicesAsync(true, heartBeat, CancellationToken.None));
-
+        var system = Assert.Single(await enumeration);
+        TestHost.UseInstrumentation(host.Instrumentation);
         Assert.Equal("System", system.Name);
         Assert.Equal("Torritix ProBook 14", system.Model);
-        Assert.NotEmpty(heartBeat.Reports);
         Assert.Equal("7HX2QK3", Find(system, "OEM Info").Model);
         var cpu = Find(system, "CPU_0");
         Assert.Equal(["2.4 GHz"], cpu.Properties.Single(property => property.Key == "MaxQualifiedSpeed").Value);
