@@ -23,21 +23,13 @@ public class EnumerationTests
     {
         await using var host = await TestHost.StartAsync();
         var heartBeat = new HeartBeatRecorder();
-        // The enumeration is held at the gate until its first heartbeat has been reported.
-        var gated = new GatedInstrumentation(host.Instrumentation);
-        TestHost.UseInstrumentation(gated);
-        var enumeration = Task.Run(() => host.Enumeration.EnumerateDevicesAsync(true, heartBeat, CancellationToken.None));
-        try
-        {
-            await heartBeat.First.WaitAsync(TimeSpan.FromSeconds(10));
-        }
-        finally
-        {
-            gated.Open();
-        }
+        IEnumerable<EnumerationData> devices = null;
 
-        var system = Assert.Single(await enumeration);
-        TestHost.UseInstrumentation(host.Instrumentation);
+        // The enumeration is held at the gate until its first heartbeat has been reported.
+        await GatedInstrumentation.RunHeldAsync(host, async () => devices = await host.Enumeration.EnumerateDevicesAsync(true, heartBeat, CancellationToken.None),
+            () => heartBeat.First.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        var system = Assert.Single(devices);
         Assert.Equal("System", system.Name);
         Assert.Equal("Torritix ProBook 14", system.Model);
         Assert.Equal("7HX2QK3", Find(system, "OEM Info").Model);

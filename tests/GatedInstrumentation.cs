@@ -7,7 +7,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer.Tests;
 
 /// <summary>
 /// Holds every collection at a gate until the test opens it, so that a job stays running while
-/// the test calls it again.
+/// the test acts on it, for example calls it again.
 /// </summary>
 internal sealed class GatedInstrumentation(IInstrumentationClientSdk inner) : IInstrumentationClientSdk
 {
@@ -46,10 +46,10 @@ internal sealed class GatedInstrumentation(IInstrumentationClientSdk inner) : II
         inner.RetrieveDataAsync(datatype, itemId, from, to, cancellationToken);
 
     /// <summary>
-    /// Starts the job on another thread, waits until it is held at the gate, and returns the
-    /// exception that a second call of the job throws meanwhile. The gate is opened afterwards.
+    /// Starts the job on another thread, waits until it is held at the gate, and runs whileHeld
+    /// meanwhile. The gate is opened afterwards and the job is awaited.
     /// </summary>
-    public static async Task<ShimException> CallWhileRunningAsync(TestHost host, Func<Task> job)
+    public static async Task RunHeldAsync(TestHost host, Func<Task> job, Func<Task> whileHeld)
     {
         var gated = new GatedInstrumentation(host.Instrumentation);
         TestHost.UseInstrumentation(gated);
@@ -57,7 +57,7 @@ internal sealed class GatedInstrumentation(IInstrumentationClientSdk inner) : II
         await gated.Reached.WaitAsync(TimeSpan.FromSeconds(30));
         try
         {
-            return await Assert.ThrowsAsync<ShimException>(job);
+            await whileHeld();
         }
         finally
         {
@@ -65,5 +65,13 @@ internal sealed class GatedInstrumentation(IInstrumentationClientSdk inner) : II
             await first;
             TestHost.UseInstrumentation(host.Instrumentation);
         }
+    }
+
+    /// <summary>Returns the exception that a second call of the job throws while the first is held.</summary>
+    public static async Task<ShimException> CallWhileRunningAsync(TestHost host, Func<Task> job)
+    {
+        ShimException ex = null;
+        await RunHeldAsync(host, job, async () => ex = await Assert.ThrowsAsync<ShimException>(job));
+        return ex;
     }
 }
