@@ -623,9 +623,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         enumData.Name = enumData.DeviceType.ToString();
                         enumData.DeviceId = enumData.DeviceType.ToString() + "-OSData";
                         enumData.Description = enumData.DeviceType.ToString();
-                        // Devices lists are plain lists filled from parallel iterations here
-                        // without a lock.
-                        operatingSystemEnumDataBase.Devices.Add(enumData);
+                        lock (operatingSystemEnumDataBase)
+                        {
+                            operatingSystemEnumDataBase.Devices.Add(enumData);
+                        }
                     }
                     else
                     {
@@ -633,7 +634,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         enumData.DeviceId = "SoftwareData";
                         enumData.Description = "All OS Software Related Data";
                         enumData.DeviceType = CommodityType.Software;
-                        softwareEnumData.Devices.Add(enumData);
+                        lock (operatingSystemEnumDataBase)
+                        {
+                            softwareEnumData.Devices.Add(enumData);
+                        }
                     }
 
                     if (isSoftware)
