@@ -131,7 +131,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             try
             {
-                cancellationToken.Register(() =>
+                using var cancellationRegistration = cancellationToken.Register(() =>
                 {
                     Logger.Warning("Cancellation requested during EnumerateDevicesAsync.");
                 });
@@ -185,9 +185,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             var heartbeatTimer = new Timer(TimerCallbackTestData, progress, 0, 2000);
 
-            // Reset on every call so metadata from an earlier request is not mixed in;
-            // GetMetaDataAsync appends to this list.
+            // Reset on every call so metadata and categories from an earlier request are not
+            // mixed in; GetMetaDataAsync appends to this list.
             DiagMetaData = new List<IDiagnosticDatatypeMetadata>();
+            ShimLayerHelper._commodityTestData.Clear();
 
             try
             {
@@ -301,14 +302,13 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     continue;
                 }
 
-                // Argument is dereferenced without a null check, so a group naming one of the
-                // built-in scan scripts (created with a null Argument) throws here and aborts the
-                // whole group.
-                validatedScript.Argument.SubTests = scriptInfo.SubTests;
-                validatedScript.Argument.AppProcessId = clientDetail.AppProcessId;
-                validatedScript.Argument.AppParentHandle = clientDetail.AppParentHWND;
-                validatedScript.Argument.AppLanguageToken = clientDetail.AppLangToken;
-                validatedScript.Argument.DiagConsumer = DiagConsumerEnum.Ux;
+                // The built-in scan scripts are created with a null Argument, so there is nothing
+                // to fill in for them.
+                validatedScript.Argument?.SubTests = scriptInfo.SubTests;
+                validatedScript.Argument?.AppProcessId = clientDetail.AppProcessId;
+                validatedScript.Argument?.AppParentHandle = clientDetail.AppParentHWND;
+                validatedScript.Argument?.AppLanguageToken = clientDetail.AppLangToken;
+                validatedScript.Argument?.DiagConsumer = DiagConsumerEnum.Ux;
 
                 if(diagMetaData != null)
                 {
@@ -1055,7 +1055,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             int count = 0;
             // The whole PCI subtree is walked once per entry in the shared map, and that count is
             // taken again each pass because matching removes entries.
-            while (count != ShimLayerHelper._enumDataSA.Select(item => item.Value).ToList().Count)
+            while (count < ShimLayerHelper._enumDataSA.Count)
             {
                 var parentData = enumData;
                 if (parentData != null)
@@ -1213,8 +1213,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             if (protobufMessage == null)
                 return;
 
-            var internalRepeatCount = 0;
-            var enumInternal = new EnumerationData();
+            var enumInternal = new EnumerationData() { Properties = new List<Property>() };
 
             if (enumData != null)
             {
@@ -1244,7 +1243,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     }
                     else
                     {
-                        CreateProtoFieldNormal(field, protobufMessage, internalRepeatCount, enumData);
+                        CreateProtoFieldNormal(field, protobufMessage, enumInternal);
                     }
                 }
             }
@@ -1311,18 +1310,15 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             foreach (var repeatedFieldValue in repeatedFieldValues)
             {
-                if (field.FieldType == FieldType.Message)
+                if (repeatedFieldValue is IMessage)
                 {
-                    if (repeatedFieldValue is IMessage)
-                    {
-                        // Nested messages attach to the most recent child of the parent, not to
-                        // enumInternal.
-                        GetPCIBasePropertiesRepeated(enumData.Devices.LastOrDefault(), repeatedFieldValue as IMessage);
-                    }
-                    else
-                    {
-                        repeatedInternalCount = IteratePCIRepeatedInternal(repeatedInternalCount, field, repeatedFieldValue, enumInternal);
-                    }
+                    // Nested messages attach to the most recent child of the parent, not to
+                    // enumInternal.
+                    GetPCIBasePropertiesRepeated(enumData.Devices.LastOrDefault(), repeatedFieldValue as IMessage);
+                }
+                else
+                {
+                    repeatedInternalCount = IteratePCIRepeatedInternal(repeatedInternalCount, field, repeatedFieldValue, enumInternal);
                 }
             }
         }
@@ -1396,7 +1392,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
         }
 
-        private static void CreateProtoFieldNormal(FieldDescriptor field, IMessage protobufMessage, int currPropertyCount, EnumerationData enumData)
+        private static void CreateProtoFieldNormal(FieldDescriptor field, IMessage protobufMessage, EnumerationData enumInternal)
         {
             var prop = new Property();
 
@@ -1417,31 +1413,25 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 if (prop.Name != "seconds" && prop.Name != "nanos")
                 {
-                    // Writes into the child at index currPropertyCount, which the caller always
-                    // passes as 0, i.e. the first child.
-                    enumData.Devices.ElementAt(currPropertyCount).Properties.Add(prop);
+                    enumInternal.Properties.Add(prop);
                 }
             }
         }
 
         private static string HandlePropertyParsePciInternal(object repeatedFieldValue, string currRepeatedFieldName, EnumerationData enumData, FieldDescriptor field)
         {
-            if (currRepeatedFieldName != string.Empty)
+            if (currRepeatedFieldName == field.Name)
             {
-                if (currRepeatedFieldName == field.Name)
-                {
-                    // Values are appended to the last property only while the same repeated field
-                    // continues.
-                    enumData.Properties.LastOrDefault()?.Value.Add(repeatedFieldValue.ToString());
-                }
+                // Values are appended to the last property only while the same repeated field
+                // continues.
+                enumData.Properties.LastOrDefault()?.Value.Add(repeatedFieldValue.ToString());
             }
             else
             {
                 currRepeatedFieldName = field.Name;
-                var currProp = new EnumerationData();
-                enumData.Devices.Add(currProp);
-                currProp.Name = field.Name;
-                currProp.Description = field.Name;
+                var currProp = new Property() { Value = new List<string>() };
+                enumData.Properties.Add(currProp);
+                currProp.Name = currProp.Key = field.Name;
                 enumData.Properties.LastOrDefault()?.Value.Add(repeatedFieldValue.ToString());
             }
 

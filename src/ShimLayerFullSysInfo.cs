@@ -77,7 +77,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             // The registration only logs; cancellation takes effect through the token passed to
             // enumeration and the IsCancellationRequested check below.
-            cancellationToken.Register(() =>
+            using var cancellationRegistration = cancellationToken.Register(() =>
             {
                 Logger.Warning("Cancellation requested during GetFullSysInfoAsync.");
             });
@@ -373,13 +373,18 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             // An empty test list leaves any earlier ApplicableTest in place. A non-empty one
             // replaces it.
+            // Workers of two commodities may match the same device, so the list is replaced and
+            // filled under the device's lock.
             if (testData.Count > 0)
             {
-                addTestData.ApplicableTest = new List<string>();
-                foreach (var newtest in testData)
+                lock (addTestData)
                 {
-                    // Stores the test's Index value; nothing in this method sets it.
-                    addTestData.ApplicableTest.Add(newtest.Index);
+                    addTestData.ApplicableTest = new List<string>();
+                    foreach (var newtest in testData)
+                    {
+                        // Stores the test's Index value; nothing in this method sets it.
+                        addTestData.ApplicableTest.Add(newtest.Index);
+                    }
                 }
             }
         }
@@ -403,11 +408,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     // which IsValidJson rejects.
                     var value = property.Value?[0];
 
-                    if (IsValidJson(value))
+                    // Valid JSON that is not an object, for example a plain number, is left as it
+                    // is.
+                    if (IsValidJson(value) && JsonNode.Parse(value) is JsonObject jObject)
                     {
-                        // AsObject throws when the JSON is valid but not an object, for example an
-                        // array. That exception reaches the outer catch in GetFullSysInfoAsync.
-                        var jObject = JsonNode.Parse(value).AsObject();
                         containsJson = true;
                         // The raw JSON string is dropped once its fields have become child
                         // properties.
@@ -477,11 +481,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 fullSysInfos.Add(new FullSysInfo() { Devices = ShimLayerHelper._enumFullSysInfoDataSA.Select(item => item.Value).ToList(), TestsDetails = allTestsData });
                 if (fullSysInfos.LastOrDefault() != null)
                 {
-                    // Removes the OperatingSystem node from the device tree and rebuilds it as a
-                    // software tree from the converted data.
-                    fullSysInfos.LastOrDefault().OperatingSystemDetails = IsolateOSData(fullSysInfos.LastOrDefault()?.Devices,
-                    ShimLayerHelper._enumDataConverted.Select(item => item.Value).ToList());
-
                     fullSysInfos.LastOrDefault().AlertDetails = new List<AlertDetails>();
                 }
 
@@ -501,6 +500,11 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         break;
                     }
                 }
+
+                // Removes the OperatingSystem node from the device tree and rebuilds it as a
+                // software tree from the converted data, once the alert events are taken out.
+                fullSysInfos.LastOrDefault().OperatingSystemDetails = IsolateOSData(fullSysInfos.LastOrDefault()?.Devices,
+                ShimLayerHelper._enumDataConverted.Select(item => item.Value).ToList());
 
                 return fullSysInfos;
             }
@@ -744,7 +748,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 SoftwareIndex = currOSData.Name,
                 SoftwareType = currOSData.DeviceType.ToString(),
                 ParentSoftwareIndex = currOSData.Name,
-                Capability = new List<string>(currOSData.Capability),
+                Capability = currOSData.Capability == null ? null : new List<string>(currOSData.Capability),
                 Description = currOSData.Description,
                 Location = "System",
                 Properties = new List<Property>(currOSData.Properties),

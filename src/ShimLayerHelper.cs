@@ -83,8 +83,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         internal static readonly object _clientSDKSingleton = new();
         internal static readonly object _tasksCreateLock = new();
         /// <summary>
-        /// Guards the writes to _enumDataSA in SetOtherTypesInfo and SetSystemInformation. Other
-        /// readers and writers of _enumDataSA do not take it.
+        /// Guards CollateData, whose check, merge and add on _enumDataSA must not interleave with
+        /// another worker's, and the writes in SetOtherTypesInfo and SetSystemInformation, which
+        /// take it again on the same thread.
         /// </summary>
         internal static Mutex _collateMutex { get; set; } = new Mutex();
         /// <summary>
@@ -620,6 +621,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             try
             {
+                _collateMutex.WaitOne();
                 EnumerationData tempData = null;
                 // The _commodityTypes order decides the key prefix. See the note on that list.
                 var count = _commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
@@ -675,6 +677,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             catch (Exception ex)
             {
                 Logger.Error($"CollateData Exception raised While Collating DataTypes Information  Type : {type}\n{ex}");
+            }
+            finally
+            {
+                _collateMutex.ReleaseMutex();
             }
         }
 
@@ -909,14 +915,11 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
         private static string HandleRepatedBasePropertiesInt(EnumerationData enumData, string currRepeatedFieldName, object repeatedFieldValue, FieldDescriptor field)
         {
-            if (currRepeatedFieldName != string.Empty)
+            // A repeated message field adds to the last property when that property was created
+            // for this same field. Any other field starts a property of its own.
+            if (currRepeatedFieldName == field.Name)
             {
-                // A repeated message field only adds to the last property when that property was
-                // created for this same field. Otherwise the element is dropped.
-                if (currRepeatedFieldName == field.Name)
-                {
-                    GetSystemBasePropertiesRepeated(enumData.Properties.LastOrDefault()?.Properties, repeatedFieldValue as IMessage);
-                }
+                GetSystemBasePropertiesRepeated(enumData.Properties.LastOrDefault()?.Properties, repeatedFieldValue as IMessage);
             }
             else
             {
@@ -1292,6 +1295,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // source property can produce several outputs.
                 if (EqualsIgnoreCase(resultDataName, dataGot))
                 {
+                    newProp = new Property() { Value = new List<string>() };
                     newProp.Name = resultDataPointName;
                     newProp.Key = result[dataCounterInternal].Key ?? resultDataPointName;
                     newProp.DataType = propertyType;
@@ -1382,8 +1386,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
             if (property.Properties != null)
             {
-                // This is a shallow copy. ConvertChildProperties then rewrites the child Property
-                // objects, which are shared with the source.
+                // This is a shallow copy. ConvertChildProperties replaces each child Property with
+                // a copy before it rewrites it, so the source keeps its own.
                 propertyNew.Properties = new(property.Properties);
                 if (propertyNew.Properties.Count > 0)
                 {
@@ -1399,11 +1403,14 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
         private static void ConvertChildProperties(List<DataUnitConvertReference> result, Property oldProp)
         {
-            foreach (var property in oldProp.Properties)
+            for (int index = 0; index < oldProp.Properties.Count; index++)
             {
+                var property = oldProp.Properties[index] = oldProp.Properties[index].CloneClassMembers();
+                property.Value = property.Value?.ToList();
+                property.Properties = property.Properties?.ToList();
                 // Child names are matched case-sensitively, unlike top-level properties, which are
-                // matched ignoring case.
-                var resultData = result.FirstOrDefault(x => x.ProtoName.Equals(property.Name, StringComparison.Ordinal));
+                // matched ignoring case. A commodity without rules converts nothing.
+                var resultData = result?.FirstOrDefault(x => x.ProtoName.Equals(property.Name, StringComparison.Ordinal));
                 if (resultData != null)
                 {
                     property.Key = resultData.DataPointName;
@@ -1513,7 +1520,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         }
         /// <summary>
         /// The first DIMM creates DimmCount at 1, and later DIMMs increment it. DimmFCount counts
-        /// only modules whose capacity is not zero, and it is created on the second such call.
+        /// only modules whose capacity is not zero, and it is created by the first such module.
         /// </summary>
         private static void ExtractDimmCount(EnumerationData enumData)
         {
@@ -1524,18 +1531,16 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     if (!IterateDimmData("DimmCount") && _enumBaseDataSA.Count != 0)
                     {
                         _enumBaseDataSA.ElementAt(0).Value.Properties.Add(CreateDimmCount("DimmCount", "Total Number of DIMM slots"));
-                        break;
                     }
-                    else
+
+                    // Capacity must be a ulong written as text. Any other text throws a
+                    // FormatException out of UpdateSysPropertyInfo.
+                    ulong intValue = ulong.Parse(enumData.Properties.ElementAt(count).Value.ElementAt(0));
+                    if ((intValue != 0) && (!IterateDimmData("DimmFCount")) && _enumBaseDataSA.Count != 0)
                     {
-                        // Capacity must be a ulong written as text. Any other text throws a
-                        // FormatException out of UpdateSysPropertyInfo.
-                        ulong intValue = ulong.Parse(enumData.Properties.ElementAt(count).Value.ElementAt(0));
-                        if ((!IterateDimmData("DimmFCount")) && (intValue != 0) && _enumBaseDataSA.Count != 0)
-                        {
-                            _enumBaseDataSA.ElementAt(0).Value.Properties.Add(CreateDimmCount("DimmFCount", "Total Number of Memory Modules"));
-                        }
+                        _enumBaseDataSA.ElementAt(0).Value.Properties.Add(CreateDimmCount("DimmFCount", "Total Number of Memory Modules"));
                     }
+                    break;
                 }
             }
         }
@@ -1551,9 +1556,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             int dimmCounter = 0;
             bool retStatus = false;
 
-            // Assumes the system node exists, since ElementAt(0) throws on an empty dictionary.
-            // Every property with the matching key is incremented.
-            while (_enumBaseDataSA.ElementAt(0).Value.Properties.Count != dimmCounter)
+            // Without a system node there is nothing to count. Every property with the matching
+            // key is incremented.
+            while (_enumBaseDataSA.Count != 0 && _enumBaseDataSA.ElementAt(0).Value.Properties.Count != dimmCounter)
             {
                 if (_enumBaseDataSA.ElementAt(0).Value.Properties.ElementAt(dimmCounter).Key == dataToCheck)
 
@@ -1589,9 +1594,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             if (enumData != null && enumData.Properties.ElementAt(counter).Key == "Name")
             {
                 int storageCounter = 0;
-                // ElementAt(0) throws when no system node has been collated yet, even though the
-                // add below checks for that.
-                while (_enumBaseDataSA.ElementAt(0).Value.Properties.Count != storageCounter)
+                // Nothing is counted when no system node has been collated yet.
+                while (_enumBaseDataSA.Count != 0 && _enumBaseDataSA.ElementAt(0).Value.Properties.Count != storageCounter)
                 {
                     if (_enumBaseDataSA.ElementAt(0).Value.Properties.ElementAt(storageCounter).Key == "HDDCount")
                     {

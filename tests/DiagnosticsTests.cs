@@ -31,11 +31,13 @@ public class DiagnosticsTests
         return host;
     }
 
+    private static Task RunExampleScriptAsync(TestHost host, ProgressRecorder progress, bool testMode = false) =>
+        host.CreateRunDiagnostics().RunScriptAsync([new() { FileName = "DiagnosticScripts.xml" }], progress, Client, testMode, CancellationToken.None);
+
     private static async Task<DiagnosticProgress> RunExampleScriptAsync(TestHost host, bool testMode)
     {
         var progress = new ProgressRecorder();
-        var args = new List<ScriptConfigArgument> { new() { FileName = "DiagnosticScripts.xml" } };
-        await host.CreateRunDiagnostics().RunScriptAsync(args, progress, Client, testMode, CancellationToken.None);
+        await RunExampleScriptAsync(host, progress, testMode);
         return await progress.Final.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
@@ -44,7 +46,9 @@ public class DiagnosticsTests
     {
         await using var host = await TestHost.StartAsync();
         await host.Enumeration.EnumerateDevicesAsync(true, null, CancellationToken.None);
+        await host.Enumeration.GetTestDataAsync(null, CancellationToken.None);
 
+        // A second request lists each device once again.
         var testData = await host.Enumeration.GetTestDataAsync(null, CancellationToken.None);
 
         Assert.Equal(8, testData.Scripts.Count);
@@ -58,6 +62,18 @@ public class DiagnosticsTests
         Assert.Equal("idiag.audio.microphone.script", Assert.Single(microphone.Scripts).Key);
         Assert.Equal(CommodityType.WirelessLan, testData.TestData[1].CommodityType);
         Assert.Equal("Network_0", Assert.Single(testData.TestData[1].Devices).DeviceItemId);
+    }
+
+    [Fact]
+    public async Task ScriptGroupSkipsTheBuiltInScanScripts()
+    {
+        await using var host = await StartEnumeratedAsync();
+        var group = new ScriptGroup { Scripts = [new() { Key = "idiag.full.scan.script" }, new() { Key = "idiag.pci.status.script" }] };
+
+        var (key, _, script) = Assert.Single(host.Enumeration.GetDiagTypesFromScriptGroup(group, Client));
+
+        Assert.Equal("idiag.pci.status.script", key);
+        Assert.Equal(42, script.Argument.AppProcessId);
     }
 
     [Fact]

@@ -33,6 +33,7 @@ public class EnumerationTests
         Assert.Equal("System", system.Name);
         Assert.Equal("Torritix ProBook 14", system.Model);
         Assert.Equal("7HX2QK3", Find(system, "OEM Info").Model);
+        Assert.Equal(["2"], system.Properties.Single(property => property.Key == "DimmFCount").Value);
         var cpu = Find(system, "CPU_0");
         Assert.Equal(["2.4 GHz"], cpu.Properties.Single(property => property.Key == "MaxQualifiedSpeed").Value);
         Assert.Equal(["Core 0", "Core 1"], cpu.Devices.Select(core => core.Name));
@@ -48,6 +49,9 @@ public class EnumerationTests
         // The network adapter is the PCI device it matches, and is not listed twice.
         Assert.DoesNotContain(system.Devices, device => device.DeviceItemId == "Network_0");
         Assert.Equal(CommodityType.WirelessLan, Find(system, "Network_0").DeviceType);
+        // Each PCI child keeps its own plain and repeated fields.
+        Assert.Equal(["PCI Express"], Find(system, "PCI\\VEN_8086&DEV_7E38&SUBSYS_0C1B1028&REV_20\\3&11583659&0&E0").Capability);
+        Assert.Equal(["PCI\\VEN_8086&DEV_7D45"], Find(system, "Video_0").Properties.Single(property => property.Key == "WinPrimaryHardwareId").Value);
         Assert.Contains("\"DescriptionKey\": \"idiag.system.description\"", system.SerializeData());
     }
 
@@ -82,7 +86,10 @@ public class EnumerationTests
         Assert.All(system.Devices, device => Assert.Equal("System", device.ParentIndex));
         Assert.Equal("CPU_0", Find(system, "Core 0").ParentIndex);
         Assert.DoesNotContain(system.Devices, device => device.DeviceItemId == "OperatingSystem");
-        Assert.Equal("Windows 11 Pro", Assert.Single(info.OperatingSystemDetails.Softwares).SoftwareName);
+        var operatingSystem = Assert.Single(info.OperatingSystemDetails.Softwares);
+        Assert.Equal("Windows 11 Pro", operatingSystem.SoftwareName);
+        Assert.Equal(["SecurityProductInfo", "WebBrowserInfo", "OsBootInfo", "OsRestartShutdownInfo", "InstalledApplicationInfo"],
+            operatingSystem.Softwares.Single(software => software.SoftwareName == "BaseSoftwaresInfo").Softwares.Select(software => software.SoftwareName));
         Assert.Equal(["Microphone", "Pci", "Speaker", "Usb", "Wireless"], info.TestsDetails.Select(test => test.Name).Order());
         Assert.Equal(["Wireless"], Find(system, "Network_0").ApplicableTest);
         Assert.Null(Find(system, "CPU_0").ApplicableTest);
@@ -92,9 +99,23 @@ public class EnumerationTests
         var acMode = powerPlan.Properties.Single(property => property.Key == "ACMode");
         Assert.Equal(["600", "1800", "100"], acMode.Properties.Select(property => property.Value.Single()));
         Assert.DoesNotContain(powerPlan.Properties, property => property.Key == "SleepAfterSeconds");
+        var standby = Find(system, "StandbyHibernate").Properties.ToDictionary(property => property.Key, property => property.Value.Single());
+        Assert.Equal(("True", "False", "30", "10"), (standby["POWER_BUTTON_PRESENT"], standby["SLEEP_BUTTON_PRESENT"], standby["SYSTEM_SLEEP_TIMEOUT"], standby["SYSTEM_DISPLAY_TIMEOUT"]));
 
         using var json = JsonDocument.Parse(info.SerializeData());
         Assert.Equal("System", json.RootElement.GetProperty("Devices")[0].GetProperty("Name").GetString());
+    }
+
+    [Fact]
+    public async Task FullSysInfoKeepsAPowerPlanModeThatIsNoJsonObject()
+    {
+        string dataFile = Path.GetTempFileName();
+        File.WriteAllText(dataFile, """{ "Datatypes": { "SystemInformation": [ { "ItemId": "System", "Value": { "Name": "PC" } } ], "PowerPlan": [ { "ItemId": "PowerPlan_0", "Value": { "Name": "Custom", "ACMode": "5" } } ] } }""");
+        await using var host = await TestHost.StartAsync(dataFile);
+
+        var info = Assert.Single(await new ShimLayerFullSysInfo(host.Enumeration).GetFullSysInfoAsync(true, null, CancellationToken.None));
+
+        Assert.Equal(["5"], Find(info.Devices[0], "PowerPlan_0").Properties.Single(property => property.Key == "ACMode").Value);
     }
 
     [Theory]
