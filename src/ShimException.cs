@@ -38,10 +38,20 @@ public class ShimException : Exception
 
     /// <summary>
     /// Constructor for serialization through SerializationInfo. It restores the base Exception
-    /// state only, so ErrorCode is not carried across.
+    /// state and the ErrorCode that GetObjectData stored.
     /// </summary>
     protected ShimException(SerializationInfo info, StreamingContext context) : base(info, context)
     {
+        ErrorCode = (ShimErrorCode)info.GetInt32(nameof(ErrorCode));
+    }
+
+    /// <summary>
+    /// Stores the ErrorCode beside the base Exception state.
+    /// </summary>
+    public override void GetObjectData(SerializationInfo info, StreamingContext context)
+    {
+        base.GetObjectData(info, context);
+        info.AddValue(nameof(ErrorCode), (int)ErrorCode);
     }
 
     /// <summary>

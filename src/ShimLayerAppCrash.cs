@@ -45,9 +45,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             await Task.CompletedTask;
             Logger.Debug($"GetAppCrashInfoAsync : Get Application Crash Info Initiated by Client App ID '{ShimLayerHelper.ClientAppId}' StartTime {startDateTime} ");
             CancellationToken ct = new CancellationToken();
-            // The shared result buffer is cleared before the duplicate-call check, so a rejected
-            // concurrent call still empties data that a running call is filling.
-            ShimLayerHelper._enumDataSA.Clear();
             string DiscreteTaskStatus = "AppCrashInfoAsync";
             DiscreteTaskStatus += ShimLayerHelper.ClientAppId;
             // The task key combines a fixed prefix with the client app id, which is what limits
@@ -60,6 +57,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     throw new ShimException(DiscreteTaskStatus, ShimErrorCode.ProcessAlreadyRunning);
                 }
             }
+            // The shared result buffer is cleared only after the duplicate-call check, so a
+            // rejected concurrent call never empties data that a running call is filling.
+            ShimLayerHelper._enumDataSA.Clear();
             try
             {
                 EnumerateRequiredType(DiscreteDataType.AppCrash, startDateTime, ct);
@@ -88,11 +88,11 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 string status = ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "Severity", null);
                 // Quotes are stripped before parsing the timestamps. A missing EventTime,
-                // AppTimeStamp or ModuleTimeStamp property makes Replace throw on null, and that
-                // exception leaves the loop unhandled.
-                DateTime eventTime = Convert.ToDateTime(ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "EventTime", null).Replace("\"", string.Empty));
-                DateTime appTimeStamp = Convert.ToDateTime(ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "AppTimeStamp", null).Replace("\"", string.Empty));
-                DateTime moduleTimeStamp = Convert.ToDateTime(ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "ModuleTimeStamp", null).Replace("\"", string.Empty));
+                // AppTimeStamp or ModuleTimeStamp property gives DateTime.MinValue, so a record
+                // without an event time falls before the start and is skipped.
+                DateTime eventTime = Convert.ToDateTime(ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "EventTime", null)?.Replace("\"", string.Empty));
+                DateTime appTimeStamp = Convert.ToDateTime(ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "AppTimeStamp", null)?.Replace("\"", string.Empty));
+                DateTime moduleTimeStamp = Convert.ToDateTime(ShimLayerHelper.GetPropertyValueOrDefault<string>(property, "ModuleTimeStamp", null)?.Replace("\"", string.Empty));
                 // Filtered again here, in addition to the time range passed to the retrieval call.
                 if (eventTime >= startDateTime)
                 {
@@ -152,16 +152,13 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 Countdown = countdown
             };
             // The async enumeration runs on a pool thread while this thread blocks on the
-            // countdown. Because the returned Task is discarded, the ShimException thrown inside
-            // never reaches this caller; only the Signal does.
-            ThreadPool.QueueUserWorkItem((object inObj) =>
-            {
-                DataTypeAsync inParams = inObj as DataTypeAsync;
-                EnumerateCurrDiscreteDataTypeAsync(startDateTime, inParams.DataType, inParams.Countdown, cs);
-            }, dataTypeAsync);
+            // countdown. Its task is then awaited, so a ShimException thrown inside reaches this
+            // caller.
+            var enumeration = Task.Run(() => EnumerateCurrDiscreteDataTypeAsync(startDateTime, dataTypeAsync.DataType, dataTypeAsync.Countdown, cs));
 
             Logger.Debug($"Collating Data Initiated For -> TYPE : \"{dataTypeAsync.DataType}\"");
             WaitForAllTaskCompletion(countdown, true);
+            enumeration.GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -393,12 +393,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             ShimLayerHelper.ValidateInstrumentationSdkStatus();
             Logger.Debug($"GetBsodInfoAsync : Get Bsod Initiated By Client App ID '{ShimLayerHelper.ClientAppId}' StartTime: {startDateTime}");
             var progressData = new ProgressData { HeartbeatSend = heartBeat, Counter = 0 };
-            // The shared enumeration results are cleared before the duplicate-request check.
-            // Whatever is in them after enumeration is what this call turns into records.
-            ShimLayerHelper._enumDataSA.Clear();
-            // A due time of 0 fires the first heartbeat at once, and after that it fires every
-            // 2000 ms until the timer is disposed.
-            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, 2000);
             var processAppId = $"BSODInfoAsync" + ShimLayerHelper.ClientAppId;
             lock (ShimLayerHelper._tasksCreateLock)
             {
@@ -411,6 +405,12 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     throw new ShimException(processAppId, ShimErrorCode.ProcessAlreadyRunning);                   
                 }
             };
+            // The shared enumeration results are cleared after the duplicate-request check.
+            // Whatever is in them after enumeration is what this call turns into records.
+            ShimLayerHelper._enumDataSA.Clear();
+            // A due time of 0 fires the first heartbeat at once, and after that it fires every
+            // 2000 ms until the timer is disposed.
+            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, 2000);
             Exception taskException = null;
             try
             {
@@ -470,11 +470,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     TopDriverImagePath = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverImagePath", string.Empty);
                     TopDriverServiceName = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverServiceName", string.Empty);                    
                     // GetPropertyList never returns a list it could not cast; in that case it
-                    // returns an empty one. A stored value of null still reaches the List
-                    // constructor, which throws ArgumentNullException. That exception is caught
-                    // just below and logged, and the record is still added with the stack left
-                    // from the previous record.
-                    BugCheckStacks = new List<string>(GetPropertyList(enumData_properties, "BugCheckStack"));
+                    // returns an empty one. A stored value of null gives an empty stack too, so
+                    // no record keeps the stack of the previous one.
+                    BugCheckStacks = new List<string>(GetPropertyList(enumData_properties, "BugCheckStack") ?? new List<string>());
                 }
                 catch (Exception ex)
                 {
@@ -515,16 +513,13 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         ScriptToRun = new List<string>()
                     };
 
-                    // bsodArray always has at least the record added in finally, so this check
-                    // only guards against an exception in the initializer. When that happens, the
-                    // exception has already left the loop.
-                    if (bsodArray.LastOrDefault() != null)
+                    // bsodArray always has at least the record added in finally. A bug-check code
+                    // with no entry in the map gets a step with no tip and no script.
+                    if (bsodArray.LastOrDefault() != null && _bsodScriptMap.ContainsKey(bsodArray.LastOrDefault().BugCheckCode))
                     {
                         // Every code in the map points at the same three strings, so the tip
                         // message is always the first entry, "Memory fault occurred. Scan the
-                        // system.". The lookup uses the indexer, so a bug-check code with no entry
-                        // in the map throws KeyNotFoundException here. That exception is not
-                        // caught inside the loop and ends the whole call.
+                        // system.".
                         troubleshootingStep.TipMessage = _bsodScriptMap[bsodArray.LastOrDefault().BugCheckCode].ElementAt(0);
 
                         // The loop starts at index 2, so index 1 ("Run Memory Scan") never goes
@@ -553,7 +548,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             ShimLayerHelper.ValidateInstrumentationSdkStatus();
             Logger.Info($"GetBiosIQInfoAsync : Get BiosIQInfoAsync Initiated By Client App ID '{ShimLayerHelper.ClientAppId}' StartTime: {startDateTime}");
             var progressData = new ProgressData { HeartbeatSend = heartBeat, Counter = 0 };
-            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, 2000);
             var processAppId = $"BiosIQInfoAsync" + ShimLayerHelper.ClientAppId;
             lock (ShimLayerHelper._tasksCreateLock)
             {
@@ -567,6 +561,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 }
                 ShimLayerHelper._taskList.Add(processAppId, cancellationToken);
             }
+            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, 2000);
             Exception taskException = null;
             try
             {

@@ -48,9 +48,11 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 Logger.Info($"InitializeAsync - {ShimLayerHelper.ClientAppId}");
 
                 // The handlers are attached before registration starts, so an availability change
-                // raised while registering still reaches the retry wait.
+                // raised while registering still reaches the retry wait. Each is removed first, so
+                // a repeated initialization attaches it once.
                 if (ShimLayerHelper._instrumentationClient != null)
                 {
+                    ShimLayerHelper._instrumentationClient.DtpAvailabilityChanged -= OnDtpAvailabilityChanged;
                     ShimLayerHelper._instrumentationClient.DtpAvailabilityChanged += OnDtpAvailabilityChanged;
                 }
                 else
@@ -60,6 +62,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 }
                 if (ShimLayerHelper._diagnosticClient != null)
                 {
+                    ShimLayerHelper._diagnosticClient.DtpAvailabilityChanged -= OnDtpAvailabilityChanged;
                     ShimLayerHelper._diagnosticClient.DtpAvailabilityChanged += OnDtpAvailabilityChanged;
                 }
                 else
@@ -75,11 +78,16 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // Returns true only if both clients finished registration.
                 return ShimLayerHelper.IsInstrumentationSdkInitialized && ShimLayerHelper.IsDiagnosticsSdkInitialized;
             }
+            catch (ShimException ex) when (ex.ErrorCode is ShimErrorCode.InstrumentationClientPluginLoadException or ShimErrorCode.DiagnosticClientPluginLoadException)
+            {
+                Logger.Error($"InitializeAsync : {ex.Message}");
+                throw;
+            }
             catch (Exception ex)
             {
                 Logger.Error($"InitializeAsync : Exception raised during initialization - Instrumentation-{ShimLayerHelper.IsInstrumentationSdkInitialized} Diag-{ShimLayerHelper.IsDiagnosticsSdkInitialized}\nException:{ex}");
-                // Every failure, including the missing-plugin errors above, leaves this method as
-                // a ShimException with the IntializeShimException code.
+                // Every other failure leaves this method as a ShimException with the
+                // IntializeShimException code; the missing-plugin errors above keep their own.
                 throw new ShimException(ex.Message, ShimErrorCode.IntializeShimException);
             }
         }
@@ -92,17 +100,22 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             Logger.Info($"UnRegisterAsync");
 
-            if (ShimLayerHelper.IsInstrumentationSdkInitialized)
+            try
             {
-                // The flag keeps true only when unregistration returns false. A true result clears
-                // it.
-                ShimLayerHelper.IsInstrumentationSdkInitialized = !await UnregisterAsync(ShimLayerHelper._instrumentationClient);
+                if (ShimLayerHelper.IsInstrumentationSdkInitialized)
+                {
+                    // The flag keeps true only when unregistration returns false. A true result
+                    // clears it.
+                    ShimLayerHelper.IsInstrumentationSdkInitialized = !await UnregisterAsync(ShimLayerHelper._instrumentationClient);
+                }
             }
-
-            // If the instrumentation unregistration throws, this step is never reached.
-            if (ShimLayerHelper.IsDiagnosticsSdkInitialized)
+            finally
             {
-                ShimLayerHelper.IsDiagnosticsSdkInitialized = !await UnregisterAsync(ShimLayerHelper._diagnosticClient);
+                // Runs even when the instrumentation unregistration throws.
+                if (ShimLayerHelper.IsDiagnosticsSdkInitialized)
+                {
+                    ShimLayerHelper.IsDiagnosticsSdkInitialized = !await UnregisterAsync(ShimLayerHelper._diagnosticClient);
+                }
             }
 
             Logger.Info($"UnRegisterAsync: IInstrumentationClientSdk - {ShimLayerHelper.IsInstrumentationSdkInitialized} " +
@@ -156,7 +169,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             try
             {
                 Logger.Info($"Inside {nameof(LoadUnitDataConversionConfig)}");
-                // Each line of the reference table is one conversion entry.
+                // Each line of the reference table is one conversion entry. The table is loaded
+                // anew, so a second instance does not append every entry again.
+                ShimLayerHelper._unitConvertPropertyFields.Clear();
                 String[] outfilteredDataPoint = DataRefernece.UnitConvertReference.Split(Environment.NewLine);
                 foreach (String item in outfilteredDataPoint)
                 {

@@ -124,31 +124,32 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 throw new ShimException($"{nameof(ScriptConfigArgument)} is either null or empty", ShimErrorCode.InvalidScriptConfiguration);
             }
 
-            // Every caller shares one static progress holder, so the reporter given to the latest
-            // run receives the updates of all runs.
+            lock (ShimLayerHelper._tasksCreateLock)
+            {
+                // One run per client app id at a time; a second call with the same id fails with
+                // ProcessAlreadyRunning before any shared state is replaced or cleared, and
+                // before the finally below, which releases the running run.
+                if (ShimLayerHelper._taskList.ContainsKey(executionId))
+                {
+                    string message = $"{nameof(RunScriptAsync)} for the AppId : '{ShimLayerHelper.ClientAppId}'  and SCRIPT : '{argsJson}'  => Already Processing";
+                    _logger.Error(message);
+                    throw new ShimException(message, ShimErrorCode.ProcessAlreadyRunning);
+                }
+                ShimLayerHelper._taskList.Add(executionId, cancellationToken);
+            }
+
+            // Every caller shares one static progress holder, so it is set only once this run
+            // holds the execution id.
             diagProgress.DiagSend = progress;
 
             diagProgress.DiagProgress = new DiagnosticProgress() { DevicesRunning = new List<DeviceUnderTest>(), DevicesCompleted = new List<DeviceResults>() };
-            // This timer starts at once (due time 0) and is disposed right after, so before the
-            // run is registered it can fire at most once, with the freshly emptied progress.
+            // This timer starts at once (due time 0) and is disposed right after, so it can fire
+            // at most once, with the freshly emptied progress.
             Timer timerDiagnosis = new Timer(TimerCallbackDiag, diagProgress, 0, DiagTimerConfig);
             await timerDiagnosis.DisposeAsync();
 
             try
             {
-                lock (ShimLayerHelper._tasksCreateLock)
-                {
-                    // One run per client app id at a time; a second call with the same id fails
-                    // with ProcessAlreadyRunning before any shared state is cleared.
-                    if (ShimLayerHelper._taskList.ContainsKey(executionId))
-                    {
-                        string message = $"{nameof(RunScriptAsync)} for the AppId : '{ShimLayerHelper.ClientAppId}'  and SCRIPT : '{argsJson}'  => Already Processing";
-                        _logger.Error(message);
-                        throw new ShimException(message, ShimErrorCode.ProcessAlreadyRunning);
-                    }
-                    ShimLayerHelper._taskList.Add(executionId, cancellationToken);
-                }
-
                 // All state is static, so it is reset only after this run holds the execution id,
                 // not before the duplicate check.
                 ClearProgressData();
@@ -181,7 +182,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     await RunScriptConfigAsync(configArg, clientDetail, cancellationToken);
                 }
 
-                await timerDiagnosis.DisposeAsync();
+                // Dispose does not wait for a running tick, which may be blocked on the progress
+                // lock that the 100% report holds until the event below is set.
+                timerDiagnosis.Dispose();
             }
             catch (ShimException)
             {
@@ -203,10 +206,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     ShimLayerHelper._taskList.Remove(executionId, out _);
                 }
 
-                await timerDiagnosis.DisposeAsync();
+                timerDiagnosis.Dispose();
                 // Releases Diag_ProgressChanged, which holds its 100% report until this point, so
                 // the final report is never sent before the run has finished and disposed its
-                // timer.
+                // timer. A tick still running then finds 100% reported and returns.
                 bool didSignal = _diagnosticTestsProgressUpdateSync.Set();
                 _logger.Info($"{nameof(RunScriptAsync)} Completed. IsSignalled: {didSignal}");
             }
@@ -273,12 +276,12 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         [ExcludeFromCodeCoverage]
         private void CallDiagProgressEvent()
         {
-            // Each progress event queues its update and then handles one queued item. The dequeue
-            // happens under a different lock than the enqueue, so an event may handle an update
-            // other than its own, but each queued update is dequeued exactly once.
+            // Each progress event queues its update and then handles one queued item. The enqueue
+            // takes the same lock as the dequeue, so an event may handle an update other than its
+            // own, but each queued update is dequeued exactly once.
             _diagProgressUpdateHandle.ProgressChanged += (sender, progressUpdate) =>
             {
-                lock (ProgressUpdateQueue)
+                lock (diagProgress)
                 {
                     ProgressUpdateQueue.Enqueue(progressUpdate);
                 }

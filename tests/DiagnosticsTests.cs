@@ -7,15 +7,17 @@ public class DiagnosticsTests
 {
     private static readonly DiagnosisArgs Client = new() { AppProcessId = 42, AppLangToken = "en-US" };
 
-    /// <summary>Keeps every report, and completes when one reaches 100%.</summary>
+    /// <summary>Keeps every report, and completes on the first one and when one reaches 100%.</summary>
     private sealed class ProgressRecorder : IProgress<DiagnosticProgress>
     {
         public ConcurrentQueue<DiagnosticProgress> Reports { get; } = new();
+        public TaskCompletionSource Started { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<DiagnosticProgress> Final { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public void Report(DiagnosticProgress value)
         {
             Reports.Enqueue(value);
+            Started.TrySetResult();
             if (value.Progress == 100)
             {
                 Final.TrySetResult(value);
@@ -91,6 +93,21 @@ public class DiagnosticsTests
         Assert.Equal(Result.Passed, results["Network_0"].Result);
         var microphoneTest = Assert.Single(results["{0.0.1.00000000}.{6a0c4e21-9b7d-4d2e-8f13-5c4a2b1e0d92}"].Tests);
         Assert.Equal(("MicrophoneInputTest", Result.Failed, "D1604"), (microphoneTest.TestName, microphoneTest.Result, microphoneTest.CustomerErrorCode));
+    }
+
+    [Fact]
+    public async Task RunScriptWhileOneRunsThrowsAndTheFirstRunGoesOn()
+    {
+        await using var host = await StartEnumeratedAsync();
+        var progress = new ProgressRecorder();
+        var first = Task.Run(() => RunExampleScriptAsync(host, progress));
+        await progress.Started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        var ex = await Assert.ThrowsAsync<ShimException>(() => RunExampleScriptAsync(host, new ProgressRecorder()));
+
+        Assert.Equal(ShimErrorCode.ProcessAlreadyRunning, ex.ErrorCode);
+        await first;
+        Assert.Equal(3, (await progress.Final.Task.WaitAsync(TimeSpan.FromSeconds(30))).DevicesCompleted.Count);
     }
 
     [Fact]

@@ -36,10 +36,26 @@ public class EventTests
     {
         await using var host = await TestHost.StartAsync();
         var bsodInfo = new ShimLayerBsodInfo(host.AppCrash);
+        IEnumerable<BsodData> records = null;
 
-        var ex = await GatedInstrumentation.CallWhileRunningAsync(host, () => bsodInfo.GetBsodInfoAsync(November, null, CancellationToken.None));
+        // The second call comes once the first has taken in its records, which it still returns.
+        var ex = await GatedInstrumentation.CallWhileRunningAsync(host, async () => records = await bsodInfo.GetBsodInfoAsync(November, null, CancellationToken.None), afterRetrieval: true);
 
         Assert.Equal(ShimErrorCode.ProcessAlreadyRunning, ex.ErrorCode);
+        Assert.Equal("10452", Assert.Single(records).OriginalRecordId);
+    }
+
+    [Fact]
+    public async Task BsodInfoReadsARecordWhoseCodeHasNoTroubleshootingStep()
+    {
+        string dataFile = Path.GetTempFileName();
+        File.WriteAllText(dataFile, """{ "Datatypes": { "BsodEvent": [ { "ItemId": "Bsod_1", "TimeStamp": "2026-11-20T08:15:00Z", "Value": { "BugCheckCode": 268435582, "BugCheckParam1": "1", "BugCheckParam2": "2", "BugCheckParam3": "3", "BugCheckParam4": "4" } } ] } }""");
+        await using var host = await TestHost.StartAsync(dataFile);
+
+        var bsod = Assert.Single(await new ShimLayerBsodInfo(host.AppCrash).GetBsodInfoAsync(November, null, CancellationToken.None));
+
+        Assert.Equal(0x1000007Eu, bsod.BugCheckCode);
+        Assert.Empty(Assert.Single(bsod.TroubleshootingSteps).ScriptToRun);
     }
 
     [Fact]
@@ -80,5 +96,30 @@ public class EventTests
         Assert.Equal("xul.dll", json.RootElement.GetProperty("Events")[0].GetProperty("EventDetail").GetProperty("ModuleName").GetString());
 
         Assert.Empty(await host.AppCrash.GetAppCrashInfoAsync(new DateTime(2026, 12, 1)));
+    }
+
+    [Fact]
+    public async Task AppCrashInfoWhileOneRunsThrows()
+    {
+        await using var host = await TestHost.StartAsync();
+        IEnumerable<AppCrashDetail> crashes = null;
+
+        // The second call comes once the first has taken in its crashes, which it still returns.
+        var ex = await GatedInstrumentation.CallWhileRunningAsync(host, async () => crashes = await host.AppCrash.GetAppCrashInfoAsync(November), afterRetrieval: true);
+
+        Assert.Equal(ShimErrorCode.ProcessAlreadyRunning, ex.ErrorCode);
+        Assert.Equal(2, crashes.Count());
+    }
+
+    [Fact]
+    public async Task AppCrashInfoFailsWhenTheCollectionFails()
+    {
+        string dataFile = Path.GetTempFileName();
+        File.WriteAllText(dataFile, """{ "Datatypes": { "ApplicationCrashEvent": [ { "ItemId": "AppCrash_1", "Value": { "NoSuchField": 1 } } ] } }""");
+        await using var host = await TestHost.StartAsync(dataFile);
+
+        var ex = await Assert.ThrowsAsync<ShimException>(() => host.AppCrash.GetAppCrashInfoAsync(November));
+
+        Assert.Equal(ShimErrorCode.DataCollectionException, ex.ErrorCode);
     }
 }

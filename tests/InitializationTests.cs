@@ -27,7 +27,7 @@ public class InitializationTests
 
         var ex = await Assert.ThrowsAsync<ShimException>(() => host.Shim.InitializeAsync());
 
-        Assert.Equal(ShimErrorCode.IntializeShimException, ex.ErrorCode);
+        Assert.Equal(ShimErrorCode.InstrumentationClientPluginLoadException, ex.ErrorCode);
     }
 
     [Fact]
