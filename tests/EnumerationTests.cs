@@ -88,8 +88,9 @@ public class EnumerationTests
         Assert.DoesNotContain(system.Devices, device => device.DeviceItemId == "OperatingSystem");
         var operatingSystem = Assert.Single(info.OperatingSystemDetails.Softwares);
         Assert.Equal("Windows 11 Pro", operatingSystem.SoftwareName);
-        Assert.Equal(["SecurityProductInfo", "WebBrowserInfo", "OsBootInfo", "OsRestartShutdownInfo", "InstalledApplicationInfo"],
-            operatingSystem.Softwares.Single(software => software.SoftwareName == "BaseSoftwaresInfo").Softwares.Select(software => software.SoftwareName));
+        // The alert events are taken out of the software tree.
+        Assert.Equal(["InstalledApplicationInfo", "OsBootInfo", "OsRestartShutdownInfo", "SecurityProductInfo", "WebBrowserInfo"],
+            operatingSystem.Softwares.Single(software => software.SoftwareName == "BaseSoftwaresInfo").Softwares.Select(software => software.SoftwareName).Order());
         Assert.Equal(["Microphone", "Pci", "Speaker", "Usb", "Wireless"], info.TestsDetails.Select(test => test.Name).Order());
         Assert.Equal(["Wireless"], Find(system, "Network_0").ApplicableTest);
         Assert.Null(Find(system, "CPU_0").ApplicableTest);
