@@ -372,9 +372,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         private static void UpdateApplicableIndex(FullSysInfoData addTestData, List<TestInfo> testData)
         {
             // An empty test list leaves any earlier ApplicableTest in place. A non-empty one
-            // replaces it.
-            // Workers of two commodities may match the same device, so the list is replaced and
-            // filled under the device's lock.
+            // replaces it, under the device's lock, since workers of two commodities may match
+            // the same device.
             if (testData.Count > 0)
             {
                 lock (addTestData)

@@ -153,7 +153,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // All state is static, so it is reset only after this run holds the execution id,
                 // not before the duplicate check.
                 ClearProgressData();
-                cancellationToken.Register(() =>
+                using var cancellationRegistration = cancellationToken.Register(() =>
                 {
                     _logger.Info($"Canceled script {argsJson}");
                 });
