@@ -410,7 +410,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             ShimLayerHelper._enumDataSA.Clear();
             // A due time of 0 fires the first heartbeat at once, and after that it fires every
             // 2000 ms until the timer is disposed.
-            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, 2000);
+            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, ShimLayerHelper.HeartBeatTimerConfig);
             Exception taskException = null;
             try
             {
@@ -561,7 +561,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 }
                 ShimLayerHelper._taskList.Add(processAppId, cancellationToken);
             }
-            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, 2000);
+            Timer heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progressData, 0, ShimLayerHelper.HeartBeatTimerConfig);
             Exception taskException = null;
             try
             {

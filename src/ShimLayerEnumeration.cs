@@ -127,7 +127,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             ShimLayerHelper._commodityTestData.Clear();
 
             // Heartbeats start immediately and repeat every 2000 ms until disposed in finally.
-            var heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progress, 0, 2000);              
+            var heartbeatTimer = new Timer(ShimLayerHelper.TimerCallback, progress, 0, ShimLayerHelper.HeartBeatTimerConfig);              
 
             try
             {
@@ -183,7 +183,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             Logger.Info("GetTestDataAsync requested.");
 
-            var heartbeatTimer = new Timer(TimerCallbackTestData, progress, 0, 2000);
+            var heartbeatTimer = new Timer(TimerCallbackTestData, progress, 0, ShimLayerHelper.HeartBeatTimerConfig);
 
             // Reset on every call so metadata and categories from an earlier request are not
             // mixed in; GetMetaDataAsync appends to this list.

@@ -83,7 +83,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             });
             // Fires immediately, then every 2000 ms, to report progress until the finally block
             // disposes it.
-            var timer = new Timer(ShimLayerHelper.TimerCallback, heartbeatdata, 0, 2000);
+            var timer = new Timer(ShimLayerHelper.TimerCallback, heartbeatdata, 0, ShimLayerHelper.HeartBeatTimerConfig);
 
 
             IEnumerable<FullSysInfo> enumerables = null;
@@ -526,7 +526,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 if (test.DeviceType == null || test.DeviceType == Enum.GetName(CommodityType.Unknown))
                 {
-                    for(int type = 0; type < 109; type++)
+                    for(int type = 0; type < (int)CommodityType.Max; type++)
                     {
                         // Enum.GetName returns null for a value with no named member, and
                         // Contains(null) would then throw.

@@ -501,7 +501,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             var counter = 0;
             string name = null;
-            while (counter != 109)
+            while (counter != (int)CommodityType.Max)
             {
                 name = Enum.GetName(typeof(CommodityType), counter);
                 if (key.Contains(name, StringComparison.InvariantCultureIgnoreCase))
@@ -690,7 +690,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             // Picks the first CommodityType, from 0 to 108, whose Description contains the type
             // name. Descriptions that are empty or missing never match. When nothing matches,
             // DeviceType is left at its default.
-            for (int count = 0; count < 109; count++)
+            for (int count = 0; count < (int)CommodityType.Max; count++)
             {
                 if (GetEnumDescription((CommodityType)count).ToString().Contains(type?.Name.ToString().ToLowerInvariant(), StringComparison.InvariantCultureIgnoreCase))
                 {
