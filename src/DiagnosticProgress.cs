@@ -1,4 +1,3 @@
-using Torritix.TechHub.Metadata;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Torritix.SupportAssist.Client.Logger;
-using Torritix.TechHub.Datatypes;
 using System;
 using System.Collections.Generic;
 using System.IO;

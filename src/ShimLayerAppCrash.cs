@@ -1,7 +1,6 @@
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.TechHub.Client.Instrumentation;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using System;
 using System.Collections.Generic;

@@ -1,16 +1,12 @@
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.TechHub.Client.Instrumentation;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
-using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.Identifiers;
-using Torritix.TechHub.Sdk.Metadata;
 using Google.Protobuf;
 using Google.Protobuf.Reflection;
 using System.Threading.Tasks;
 using DiagTypes = Torritix.TechHub.DiagnosticResults;
-using CommodityType = Torritix.TechHub.Sdk.Metadata.CommodityType;
 using System.Collections.Concurrent;
 
 namespace Torritix.SupportAssist.Client.ShimLayer

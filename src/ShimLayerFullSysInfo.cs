@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Torritix.SupportAssist.Client.Logger;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text;

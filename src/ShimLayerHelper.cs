@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
-using Google.Protobuf.Collections;
 using Google.Protobuf.Reflection;
 using Torritix.TechHub.Client.Diagnostics;
 using Torritix.TechHub.Client.Instrumentation;
@@ -21,7 +20,6 @@ using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.SupportAssist.Client.ServiceRegistry;
-using Torritix.TechHub.Sdk.Metadata;
 namespace Torritix.SupportAssist.Client.ShimLayer
 {
     /// <summary>

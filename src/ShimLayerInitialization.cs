@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.SupportAssist.Client.ServiceRegistry;

@@ -1,14 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Serialization;
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.SupportAssist.Client.ServiceRegistry;
-using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
-using Result = Torritix.TechHub.DiagnosticResults.ResultType;
 using Torritix.SupportAssist.Client.AgentContracts;
 using System.Collections.Concurrent;
 using Torritix.SupportAssist.Client.DomainModel;
