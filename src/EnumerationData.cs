@@ -33,7 +33,7 @@ public class EnumerationData
     /// DescriptionKey will be used to fetch the commodity type name to show in UI. Done to avoid localized keys in Supportassist layer.
     /// </summary>
     [JsonPropertyName("DescriptionKey")]
-    public string DescriptionKey { get => "idiag." + ((CommodityType)DeviceType).ToString().ToLowerInvariant() + ".description"; }
+    public string DescriptionKey { get => "idiag." + DeviceType.ToString().ToLowerInvariant() + ".description"; }
 
     [JsonPropertyName("Capability")]
     public List<string> Capability { get; set; }

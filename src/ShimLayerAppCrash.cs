@@ -176,7 +176,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // retrieved, presumably so that retrieval sees freshly collected data.
                 await foreach (StampedCollectionDatatypeItem item in ShimLayerHelper._instrumentationClient.CollectDatatypeAsync(type, ItemId.All))
                 {
-                    _ = item;
                 }
                 await foreach (StampedCollectionDatatypeItem item in ShimLayerHelper._instrumentationClient.RetrieveDataAsync(type, ItemId.All, startDateTime, DateTimeOffset.Now, cs))
                 {

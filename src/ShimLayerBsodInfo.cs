@@ -404,7 +404,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     processAppId = $"GetBsodInfoAsync for the AppId : \"" + ShimLayerHelper.ClientAppId + "\"  => Already Processing";
                     throw new ShimException(processAppId, ShimErrorCode.ProcessAlreadyRunning);                   
                 }
-            };
+            }
             // The shared enumeration results are cleared after the duplicate-request check.
             // Whatever is in them after enumeration is what this call turns into records.
             ShimLayerHelper._enumDataSA.Clear();
@@ -436,7 +436,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             lock (ShimLayerHelper._tasksCreateLock)
             {
                 ShimLayerHelper._taskList.Remove(processAppId, out _);
-            };
+            }
             // DisposeAsync completes only after any callback already running has finished. No
             // heartbeat is reported after this method returns.
             await heartbeatTimer.DisposeAsync();
@@ -469,9 +469,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     TopDriverFriendlyName = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverFriendlyName", string.Empty);
                     TopDriverImagePath = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverImagePath", string.Empty);
                     TopDriverServiceName = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverServiceName", string.Empty);                    
-                    // GetPropertyList never returns a list it could not cast; in that case it
-                    // returns an empty one. A stored value of null gives an empty stack too, so
-                    // no record keeps the stack of the previous one.
+                    // GetPropertyList returns an empty list when reading fails. A stored value of
+                    // null gives an empty stack too, so no record keeps the stack of the previous
+                    // one.
                     BugCheckStacks = new List<string>(GetPropertyList(enumData_properties, "BugCheckStack") ?? new List<string>());
                 }
                 catch (Exception ex)
@@ -596,25 +596,23 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // is rethrown.
                 ShimLayerHelper._taskList.Remove(processAppId, out _);
             }
-            ;
             await heartbeatTimer.DisposeAsync();
             // Rethrow the exception to propagate to the caller
             if (taskException != null)
             {
                 ExceptionDispatchInfo.Capture(taskException).Throw();
             }
-            var biosIqEvents = ShimLayerHelper._biosIqEvents;
             var biosIQdata = new BiosIqCollectionData();
             biosIQdata.Events = new List<BiosIqEvent>();
             // Both bounds are inclusive, and events whose LogTime falls outside the range are
             // dropped. An end time earlier than the start time yields no events.
-            foreach (var biosIQ in biosIqEvents.Where(o => o.LogTime >= startDateTime && o.LogTime <= endDateTime))
+            foreach (var biosIQ in ShimLayerHelper._biosIqEvents.Where(o => o.LogTime >= startDateTime && o.LogTime <= endDateTime))
             {
                 biosIQdata.Events.Add(biosIQ);
             }
             // Sorting by LogTime puts the earliest event first, and that event supplies
             // EventsStartTime.
-            biosIQdata.Events = biosIQdata.Events.OrderBy((biosEvent => biosEvent.LogTime)).ToList();
+            biosIQdata.Events = biosIQdata.Events.OrderBy(biosEvent => biosEvent.LogTime).ToList();
             // If no event lies in the window, EventsStartTime is left at the default value of
             // BiosIqCollectionData.
             if (biosIQdata.Events.Count > 0)
@@ -634,8 +632,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// <returns />
         private static List<string> GetPropertyList(List<Property> obj, string key)
         {
-            // Any failure, including a null list or a value that is not a List<string>, is logged
-            // and ends with an empty list being returned.
+            // Any failure, including a null list, is logged and ends with an empty list being
+            // returned.
             try
             {
                 foreach (Property objProp in obj)
@@ -644,9 +642,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     // property with the matching key is used.
                     if (objProp.Key == key)
                     {
-                        // This is a direct cast, so the caller gets the same list instance that is
-                        // stored in the property bag.
-                        return ((List<string>)objProp.Value);
+                        // The caller gets the same list instance that is stored in the property
+                        // bag.
+                        return objProp.Value;
                     }
                 }
             }

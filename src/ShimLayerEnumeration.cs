@@ -138,7 +138,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 if (ShimLayerHelper._enumBaseDataSA.Count == 0)
                 {
                     Logger.Error($"EnumerateDevicesAsync Failed to collect SystemInformation.");
-                    return new List<EnumerationData>(); ;
+                    return new List<EnumerationData>();
                 }
 
                 // OperatingSystemInfo must be collected before EnumerateOS, which looks up its
@@ -206,7 +206,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                 // Built-in scan scripts have a null Argument, so they are reported as
                 // non-interactive.
-                ShimLayerHelper._diagTestData.Scripts = Scripts.Select(script => new ScriptDefinition(script.Key, script.Name, (script.Argument?.IsInteractive ?? false) ? true : false, script.DurationEstimate)).ToList();
+                ShimLayerHelper._diagTestData.Scripts = Scripts.Select(script => new ScriptDefinition(script.Key, script.Name, script.Argument?.IsInteractive ?? false, script.DurationEstimate)).ToList();
 
                 AddCommodityTestData(diagEnumerationData);
                 // Categories are keyed by display name, so sorting by Category gives alphabetical

@@ -198,8 +198,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             var itemIDs = new ConcurrentDictionary<Torritix.TechHub.Sdk.Metadata.CommodityType, List<string>>();
             await foreach (var datatypeMetadata in ShimLayerHelper._diagnosticClient.GetAllMetadataAsync(cancellationToken))
             {
-                var diagDatatypemetadata = datatypeMetadata;
-                diagMetadataList.Add(diagDatatypemetadata);
+                diagMetadataList.Add(datatypeMetadata);
             }
 
             // Distinct() removes duplicate metadata by the type's equality rules, which by default
@@ -218,25 +217,23 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                 foreach (var id in item.GetSupportedDiagnosticTypes())
                 {
+                    // One copy is the per-commodity list that is later given device types and
+                    // indexes. The other, separate object goes into the returned bag, so editing
+                    // one does not change the other.
+                    test.Add(new TestInfo()
                     {
-                        // One copy is the per-commodity list that is later given device types and
-                        // indexes. The other, separate object goes into the returned bag, so
-                        // editing one does not change the other.
-                        test.Add(new TestInfo()
-                        {
-                            Name = id.ToString(),
-                            IsInteractive = item.GetDiagnosticInteractionLevel(id),
-                            Description = item.Description,
-                            Guid = item.DiagnosticTypeType.GUID
-                        });
-                        testsToReturn.Add(new TestInfo()
-                        {
-                            Name = id.ToString(),
-                            IsInteractive = item.GetDiagnosticInteractionLevel(id),
-                            Description = item.Description,
-                            Guid = item.DiagnosticTypeType.GUID
-                        });
-                    }
+                        Name = id.ToString(),
+                        IsInteractive = item.GetDiagnosticInteractionLevel(id),
+                        Description = item.Description,
+                        Guid = item.DiagnosticTypeType.GUID
+                    });
+                    testsToReturn.Add(new TestInfo()
+                    {
+                        Name = id.ToString(),
+                        IsInteractive = item.GetDiagnosticInteractionLevel(id),
+                        Description = item.Description,
+                        Guid = item.DiagnosticTypeType.GUID
+                    });
                 }
 
                 if (itemIDs.TryGetValue(item.CommodityType, out List<string> itemIDList))
@@ -547,10 +544,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// </summary>
         private static void ExtractEnitityData(string entity, EnumerationData dataCollection, List<AlertDetails> alertData)
         {
-            var properties = dataCollection.Devices; //if entity present in devices means empty
             // Assumes a BaseSoftwaresInfo child with a non-null Devices list exists. When it does
             // not, this throws.
-            foreach (var singleEntity in properties.FirstOrDefault(x => x.DeviceItemId == "BaseSoftwaresInfo").Devices)
+            foreach (var singleEntity in dataCollection.Devices.FirstOrDefault(x => x.DeviceItemId == "BaseSoftwaresInfo").Devices)
             {
                 if (singleEntity.DeviceItemId == entity)
                 {
@@ -769,8 +765,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// </summary>
         private static void ExtractOsDataRecursive(EnumerationData currOSData, List<Software> modifiedOSData, string parentIndex)
         {
-            var OSData = modifiedOSData;
-            OSData.Add(new Software()
+            modifiedOSData.Add(new Software()
             {
                 SoftwareName = currOSData.DeviceItemId,
                 SoftwareType = currOSData?.DeviceItemId?.Split('_')?[0],

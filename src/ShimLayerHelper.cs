@@ -690,7 +690,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             // DeviceType is left at its default.
             for (int count = 0; count < (int)CommodityType.Max; count++)
             {
-                if (GetEnumDescription((CommodityType)count).ToString().Contains(type?.Name.ToString().ToLowerInvariant(), StringComparison.InvariantCultureIgnoreCase))
+                if (GetEnumDescription((CommodityType)count).Contains(type?.Name.ToLowerInvariant(), StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (enumData != null) enumData.DeviceType = (CommodityType)count;
                     break;
@@ -752,7 +752,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 GetdataType(prop, inData);
             }
 
-            prop.Value ??= new List<string>(); ;
+            prop.Value ??= new List<string>();
             prop.Value.Add(fieldValue == null ? string.Empty : fieldValue.ToString());
 
             if (fieldValue == null)
@@ -772,7 +772,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // String.
                 for (int count = 0; count < 14; count++)
                 {
-                    if (inData.Contains(GetEnumDescription((PropertyType)count).ToString(), StringComparison.InvariantCultureIgnoreCase))
+                    if (inData.Contains(GetEnumDescription((PropertyType)count), StringComparison.InvariantCultureIgnoreCase))
                     {
                         prop.DataType = (PropertyType)count;
                         return;
@@ -797,7 +797,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
         internal static void UpdateSysPropertyInfo(Type type, EnumerationData enumData)
         {
-            switch (type?.Name.ToString())
+            switch (type?.Name)
             {
                 case "CpuStaticInfo":
                 case "PciSubSystemInfo":
@@ -1257,15 +1257,13 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             while (dataGet.Properties != null && dataCounter != dataGet.Properties.Count)
             {
                 var dataGot = dataGet.Properties.ElementAt(dataCounter).Name;
-                var newProp = new Property();
                 var dataCounterInternal = 0;
-                newProp.Value = new List<string>();
                 var propDataCmp = dataGet.Properties.ElementAt(dataCounter).Value;
                 var propertyType = dataGet.Properties.ElementAt(dataCounter).DataType;
                 // For DIMMs, swaps the raw form factor code for its display name in the source
                 // list itself, so the source data is changed.
                 FormatPropertyValues(dataGet, dataGot, propDataCmp);
-                var isModificationRequired = IsModificationRequired(enumerationData, result, dataCounterInternal, dataGot, newProp, propDataCmp, propertyType);
+                var isModificationRequired = IsModificationRequired(enumerationData, result, dataCounterInternal, dataGot, propDataCmp, propertyType);
 
                 if (!isModificationRequired)
                 {
@@ -1282,7 +1280,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         }
 
         private static bool IsModificationRequired(EnumerationData enumerationData, List<DataUnitConvertReference> result, int dataCounterInternal, string dataGot,
-            Property newProp, List<string> propDataCmp, PropertyType propertyType)
+            List<string> propDataCmp, PropertyType propertyType)
         {
             var modificationRequired = false;
             while (result != null && dataCounterInternal != result.Count)
@@ -1293,7 +1291,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // source property can produce several outputs.
                 if (EqualsIgnoreCase(resultDataName, dataGot))
                 {
-                    newProp = new Property() { Value = new List<string>() };
+                    var newProp = new Property() { Value = new List<string>() };
                     newProp.Name = resultDataPointName;
                     newProp.Key = result[dataCounterInternal].Key ?? resultDataPointName;
                     newProp.DataType = propertyType;
@@ -1452,7 +1450,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                             enumData.Description = "CPU Core";
                             enumData.DeviceType = CommodityType.CPU;
                             enumData.Capability = new() { "CPUCore" };
-                            enumData.Properties = new();
                             enumData.Properties = coreList.ElementAt(counter).CloneClassMembersList();
                             result.Devices.Add(enumData);
                             counter++;

@@ -112,9 +112,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             var argsJson = JsonSerializer.Serialize(args);
             var executionId = nameof(RunScriptAsync) + ShimLayerHelper.ClientAppId;
 
-            StringBuilder clientdetails = new StringBuilder();
-            clientdetails.Append("{\"AppProcessId\":" + clientDetail.AppProcessId + ",\"AppParentHWND\":" + clientDetail.AppParentHWND + ",\"AppLangToken\":\"" + clientDetail.AppLangToken + "\"}");
-            _logger.Info($"RunScriptAsync : Diagnosis Initiated by ClientAppID : {ShimLayerHelper.ClientAppId} TestMode: {testModeON} Client: {clientdetails.ToString()} Args: {argsJson}");
+            string clientdetails = "{\"AppProcessId\":" + clientDetail.AppProcessId + ",\"AppParentHWND\":" + clientDetail.AppParentHWND + ",\"AppLangToken\":\"" + clientDetail.AppLangToken + "\"}";
+            _logger.Info($"RunScriptAsync : Diagnosis Initiated by ClientAppID : {ShimLayerHelper.ClientAppId} TestMode: {testModeON} Client: {clientdetails} Args: {argsJson}");
 
             if (args == null || args.Count == 0)
             {
@@ -617,7 +616,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 return Result.Failed;
             if (testResults.Contains(Result.Warning))
                 return Result.Warning;
-            testResults = testResults.Distinct().Where(result => result != Result.Passed);
+            testResults = testResults.Where(result => result != Result.Passed);
             if (!testResults.Any())
                 return Result.Passed;
             return Result.Warning;
@@ -627,7 +626,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             // Only the exception path reaches this, and only while 100% has not been reported yet,
             // so a normal final report is never overwritten.
-            if ((runScriptException == true) && (diagProgress.DiagProgress.Progress != 100))
+            if (runScriptException && (diagProgress.DiagProgress.Progress != 100))
             {
                 lock (diagProgress)
                 {
@@ -635,23 +634,20 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     scriptResult.Result = cancellationToken.IsCancellationRequested ? Result.Cancelled : Result.Failed;
                     diagProgress.DiagProgress.Progress = 100;
 
-                    if (diagProgress.DiagProgress.Progress == 100)
+                    // One catch-all device is added, holding every unassigned sub-test, under the
+                    // id of the last running device (which may be null). This happens when such
+                    // sub-tests exist, or when no device has completed yet.
+                    if (_completedSubTests.Count != 0 || (diagProgress.DiagProgress.DevicesCompleted.Count == 0))
                     {
-                        // One catch-all device is added, holding every unassigned sub-test, under
-                        // the id of the last running device (which may be null). This happens when
-                        // such sub-tests exist, or when no device has completed yet.
-                        if (_completedSubTests.Count != 0 || (diagProgress.DiagProgress.DevicesCompleted.Count == 0))
+                        diagProgress.DiagProgress.DevicesCompleted.Add(new DeviceResults()
                         {
-                            diagProgress.DiagProgress.DevicesCompleted.Add(new DeviceResults()
-                            {
-                                DeviceItemID = diagProgress.DiagProgress.DevicesRunning?.LastOrDefault()?.DeviceItemId,
-                                Result = scriptResult.Result,
-                                Tests = new List<TestResult>(_completedSubTests.Values)
-                            });
-                        }
-
-                        diagProgress.DiagProgress.DevicesRunning.Clear();
+                            DeviceItemID = diagProgress.DiagProgress.DevicesRunning?.LastOrDefault()?.DeviceItemId,
+                            Result = scriptResult.Result,
+                            Tests = new List<TestResult>(_completedSubTests.Values)
+                        });
                     }
+
+                    diagProgress.DiagProgress.DevicesRunning.Clear();
 
                     if (scriptResult.StartTime == default)
                     {
