@@ -44,16 +44,16 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             await Task.CompletedTask;
             Logger.Debug($"GetAppCrashInfoAsync : Get Application Crash Info Initiated by Client App ID '{ShimLayerHelper.ClientAppId}' StartTime {startDateTime} ");
             CancellationToken ct = new CancellationToken();
-            string DiscreteTaskStatus = "AppCrashInfoAsync";
-            DiscreteTaskStatus += ShimLayerHelper.ClientAppId;
+            string taskName = "AppCrashInfoAsync";
+            taskName += ShimLayerHelper.ClientAppId;
             // The task key combines a fixed prefix with the client app id, which is what limits
             // concurrency per app.
             lock (ShimLayerHelper._tasksCreateLock)
             {
-                if (!ShimLayerHelper._taskList.TryAdd(DiscreteTaskStatus, ct))
+                if (!ShimLayerHelper._taskList.TryAdd(taskName, ct))
                 {
-                    DiscreteTaskStatus = "GetAppCrashInfoAsync for the AppId : \"" + ShimLayerHelper.ClientAppId + "\"" + "  => Already Processing";
-                    throw new ShimException(DiscreteTaskStatus, ShimErrorCode.ProcessAlreadyRunning);
+                    taskName = "GetAppCrashInfoAsync for the AppId : \"" + ShimLayerHelper.ClientAppId + "\"" + "  => Already Processing";
+                    throw new ShimException(taskName, ShimErrorCode.ProcessAlreadyRunning);
                 }
             }
             // The shared result buffer is cleared only after the duplicate-call check, so a
@@ -72,9 +72,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 lock (ShimLayerHelper._tasksCreateLock)
                 {
-                    // DiscreteTaskStatus still holds the key here, because it is only rewritten on
+                    // taskName still holds the key here, because it is only rewritten on
                     // the path that throws before the try block.
-                    ShimLayerHelper._taskList.Remove(DiscreteTaskStatus, out _);
+                    ShimLayerHelper._taskList.Remove(taskName, out _);
                 }
             }
             // An empty buffer returns an empty sequence, never null.
@@ -243,9 +243,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// Waits until all queued tasks have signalled completion
         /// </summary>
         /// <param name="totalEvents"></param>
-        private static void WaitForAllTaskCompletion(CountdownEvent totalEvents, bool Iswait)
+        private static void WaitForAllTaskCompletion(CountdownEvent totalEvents, bool isWait)
         {
-            if (Iswait)
+            if (isWait)
             {
                 totalEvents.Wait();
             }

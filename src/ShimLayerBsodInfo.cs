@@ -460,19 +460,19 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             List<string> BugCheckStacks = null;
             // ToList snapshots the property lists before the loop starts. The loop then does not
             // iterate the shared collection directly while it builds each record.
-            foreach (var enumData_properties in ShimLayerHelper._enumDataSA.Select(item => item.Value.Properties).ToList())
+            foreach (var properties in ShimLayerHelper._enumDataSA.Select(item => item.Value.Properties).ToList())
             {
                 try
                 {
-                    TopDriverChecksum = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverChecksum", string.Empty);
-                    TopDriverVersion = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverVersion", string.Empty);
-                    TopDriverFriendlyName = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverFriendlyName", string.Empty);
-                    TopDriverImagePath = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverImagePath", string.Empty);
-                    TopDriverServiceName = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckTopDriverServiceName", string.Empty);                    
+                    TopDriverChecksum = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckTopDriverChecksum", string.Empty);
+                    TopDriverVersion = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckTopDriverVersion", string.Empty);
+                    TopDriverFriendlyName = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckTopDriverFriendlyName", string.Empty);
+                    TopDriverImagePath = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckTopDriverImagePath", string.Empty);
+                    TopDriverServiceName = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckTopDriverServiceName", string.Empty);                    
                     // GetPropertyList returns an empty list when reading fails. A stored value of
                     // null gives an empty stack too, so no record keeps the stack of the previous
                     // one.
-                    BugCheckStacks = new List<string>(GetPropertyList(enumData_properties, "BugCheckStack") ?? new List<string>());
+                    BugCheckStacks = new List<string>(GetPropertyList(properties, "BugCheckStack") ?? new List<string>());
                 }
                 catch (Exception ex)
                 {
@@ -488,16 +488,16 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         // non-numeric code or parameter throws out of the method.
                         bsodArray.Add(new BsodData()
                         {
-                            BugCheckCode = uint.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckCode")),
-                            BugCheckString = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckString"),
-                            BugCheckParam1 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckParam1")),
-                            BugCheckParam2 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckParam2")),
-                            BugCheckParam3 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckParam3")),
-                            BugCheckParam4 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckParam4")),
-                            BugCheckDescription = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckDescription"),
-                            DumpFilePath = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "DumpFilePath"),
-                            BugCheckReportID = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "BugCheckReportID"),
-                            OriginalRecordId = ShimLayerHelper.GetPropertyValueOrDefault<string>(enumData_properties, "OriginalRecordId"),
+                            BugCheckCode = uint.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckCode")),
+                            BugCheckString = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckString"),
+                            BugCheckParam1 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckParam1")),
+                            BugCheckParam2 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckParam2")),
+                            BugCheckParam3 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckParam3")),
+                            BugCheckParam4 = ulong.Parse(ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckParam4")),
+                            BugCheckDescription = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckDescription"),
+                            DumpFilePath = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "DumpFilePath"),
+                            BugCheckReportID = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "BugCheckReportID"),
+                            OriginalRecordId = ShimLayerHelper.GetPropertyValueOrDefault<string>(properties, "OriginalRecordId"),
                             TroubleshootingSteps = new List<TroubleshootingSteps>(),
                             BugCheckTopDriverChecksum = TopDriverChecksum,
                             BugCheckTopDriverVersion = TopDriverVersion,

@@ -561,8 +561,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             EnumerationData operatingSystemEnumData, softwareEnumData;
             // The shared-data key for the OS entry is the type name twice,
             // "OperatingSystemInfoOperatingSystemInfo".
-            var tempOsTypeName = $"{nameof(OperatingSystemInfo)}{nameof(OperatingSystemInfo)}";
-            var operatingSystemEnumDataBase = ShimLayerHelper._enumDataSA.TryGetValue(tempOsTypeName, out operatingSystemEnumData) ? operatingSystemEnumData : null;
+            var osDataKey = $"{nameof(OperatingSystemInfo)}{nameof(OperatingSystemInfo)}";
+            var operatingSystemEnumDataBase = ShimLayerHelper._enumDataSA.TryGetValue(osDataKey, out operatingSystemEnumData) ? operatingSystemEnumData : null;
 
             if (operatingSystemEnumDataBase != null)
             {
@@ -901,31 +901,31 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         private static bool ProductTypeParse(string productType, EnumerationData operatingSystemEnumData, EnumerationData enumData)
         {
             bool updateBase = true;
-            int securityRule = 0;
+            int deviceIndex = 0;
 
             if (productType != null)
             {
-                while (securityRule != operatingSystemEnumData.Devices.Count)
+                while (deviceIndex != operatingSystemEnumData.Devices.Count)
                 {
-                    var buffer = default(EnumerationData);
-                    if (operatingSystemEnumData.Devices.ElementAt(securityRule).Name == productType)
+                    var itemCopy = default(EnumerationData);
+                    if (operatingSystemEnumData.Devices.ElementAt(deviceIndex).Name == productType)
                     {
-                        buffer = enumData.CloneClassMembers();
+                        itemCopy = enumData.CloneClassMembers();
 
-                        enumData = operatingSystemEnumData.Devices.ElementAt(securityRule);
-                        enumData.Devices.Add(buffer);
+                        enumData = operatingSystemEnumData.Devices.ElementAt(deviceIndex);
+                        enumData.Devices.Add(itemCopy);
                         updateBase = false;
                         break;
                     }
-                    securityRule++;
+                    deviceIndex++;
                 }
 
-                if (operatingSystemEnumData.Devices.Count == securityRule)
+                if (operatingSystemEnumData.Devices.Count == deviceIndex)
                 {
-                    var buffer = enumData.CloneClassMembers();
+                    var itemCopy = enumData.CloneClassMembers();
                     // The copy keeps its own property list so clearing the group's properties does
                     // not empty the child.
-                    buffer.Properties = enumData.Properties.Select(property => property).ToList();
+                    itemCopy.Properties = enumData.Properties.Select(property => property).ToList();
 
                     enumData.Properties.Clear();
                     enumData.Name = productType;
@@ -942,7 +942,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         enumData.Devices = new List<EnumerationData>();
                     }
 
-                    enumData.Devices.Add(buffer);
+                    enumData.Devices.Add(itemCopy);
                 }
 
                 Logger.Info($"ProductTypeParse: {productType},{operatingSystemEnumData.Name},{enumData.Name},{updateBase}");
@@ -990,9 +990,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                 type = CombineOSDataTypes(type);
 
-                var commodityType = ShimLayerHelper._commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
+                var commodityIndex = ShimLayerHelper._commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
 
-                if (commodityType != -1)
+                if (commodityIndex != -1)
                 {
                     enumData.Capability = new List<string>();
                     enumData.Properties = new List<Property>();
@@ -1015,7 +1015,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         UpdateOSBaseData(updateBase, operatingSystemEnumData, enumData);
                         // TryAdd keeps the first value for a key, so the OS node is registered
                         // once per lookup type.
-                        ShimLayerHelper._enumDataSA.TryAdd(ShimLayerHelper._commodityTypes[commodityType], operatingSystemEnumDataBase);
+                        ShimLayerHelper._enumDataSA.TryAdd(ShimLayerHelper._commodityTypes[commodityIndex], operatingSystemEnumDataBase);
                     }
                     catch (Exception ex)
                     {
@@ -1071,9 +1071,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
         private void CollateDataPCI(Type type, IMessage message, string itemId, bool removedCommonItems)
         {
-            var commodityType = ShimLayerHelper._commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
+            var commodityIndex = ShimLayerHelper._commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
 
-            if (commodityType != -1)
+            if (commodityIndex != -1)
             {
                 var enumData = new EnumerationData()
                 {
@@ -1108,10 +1108,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         ShimLayerHelper.UpdateSysPropertyInfo(type, enumData);
                         // Each PCI device is stored under lookup type plus item id; a repeat of
                         // the same id is dropped.
-                        if (!ShimLayerHelper._enumDataSA.ContainsKey(ShimLayerHelper._commodityTypes[commodityType] + itemId))
+                        if (!ShimLayerHelper._enumDataSA.ContainsKey(ShimLayerHelper._commodityTypes[commodityIndex] + itemId))
                         {
                             ShimLayerHelper.FillCapablityFromProperty(enumData);
-                            ShimLayerHelper._enumDataSA.Add(ShimLayerHelper._commodityTypes[commodityType] + itemId, enumData);
+                            ShimLayerHelper._enumDataSA.Add(ShimLayerHelper._commodityTypes[commodityIndex] + itemId, enumData);
                         }
                     }
                 }
@@ -1663,9 +1663,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             try
             {
-                var commodityType = ShimLayerHelper._commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
+                var commodityIndex = ShimLayerHelper._commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
 
-                if (commodityType != -1)
+                if (commodityIndex != -1)
                 {
                     var enumData = new EnumerationData()
                     {
@@ -1685,10 +1685,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         // items do not both create it.
                         ShimLayerHelper._collateMutex.WaitOne(10000);
 
-                        if (!ShimLayerHelper._enumDataSA.TryGetValue(ShimLayerHelper._commodityTypes[commodityType], out EnumerationData enumInternalData))
+                        if (!ShimLayerHelper._enumDataSA.TryGetValue(ShimLayerHelper._commodityTypes[commodityIndex], out EnumerationData enumInternalData))
                         {
                             enumInternalData = new EnumerationData() { Name = "Multimedia", DeviceItemId = "MultimediaData", DeviceId = "Multimedia", Description = "Multimedia", DeviceType = CommodityType.VideoPlayback, Capability = new List<string> { "Multimedia" }, Devices = new List<EnumerationData>() };
-                            ShimLayerHelper._enumDataSA.Add(ShimLayerHelper._commodityTypes[commodityType], enumInternalData);
+                            ShimLayerHelper._enumDataSA.Add(ShimLayerHelper._commodityTypes[commodityIndex], enumInternalData);
                         }
 
                         enumInternalData.Devices.Add(enumData);

@@ -304,14 +304,14 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         internal static void TimerCallback(Object indata)
         {
             // Any other state object, or a ProgressData with no reporter, is ignored.
-            ProgressData Counter = indata as ProgressData;
-            if (Counter == null || Counter.HeartbeatSend == null)
+            ProgressData progressData = indata as ProgressData;
+            if (progressData == null || progressData.HeartbeatSend == null)
                 return;
 
             // Each tick adds 10, so after ten ticks the count reaches 100. Nothing caps it, so
             // later ticks report values above 100.
-            Counter.Counter = Counter.Counter + 10;
-            Counter.HeartbeatSend.Report(Counter.Counter);
+            progressData.Counter = progressData.Counter + 10;
+            progressData.HeartbeatSend.Report(progressData.Counter);
 
         }
 
@@ -403,8 +403,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         // key, so its device list is replaced by converted copies of the source
                         // devices.
                         _enumDataConverted.LastOrDefault().Value.Devices = new();
-                        KeyValuePair<string, EnumerationData> tempData = _enumDataSA.ElementAt(count);
-                        foreach (var device in tempData.Value.Devices)
+                        KeyValuePair<string, EnumerationData> entry = _enumDataSA.ElementAt(count);
+                        foreach (var device in entry.Value.Devices)
                         {
                             IterateConvert(device, _enumDataSA.ElementAt(count).Key, _enumDataConverted.LastOrDefault().Value.Devices);
                         }
@@ -620,34 +620,34 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             try
             {
                 _collateMutex.WaitOne();
-                EnumerationData tempData = null;
+                EnumerationData existingData = null;
                 // The _commodityTypes order decides the key prefix. See the note on that list.
-                var count = _commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
-                var subsys_uniqueId = count != -1 ? $"{_commodityTypes[count]}{itemId}" : null;
+                var commodityIndex = _commodityTypes.FindIndex(x => type.ToString().Contains(x, StringComparison.OrdinalIgnoreCase));
+                var enumDataKey = commodityIndex != -1 ? $"{_commodityTypes[commodityIndex]}{itemId}" : null;
 
                 // A repeat of a known key merges this message's properties into the existing
                 // entry. A new key builds a fresh entry.
-                if ((count != -1) && (_enumDataSA.ContainsKey(subsys_uniqueId)))
+                if ((commodityIndex != -1) && (_enumDataSA.ContainsKey(enumDataKey)))
                 {
-                    tempData = _enumDataSA.GetValueOrDefault(subsys_uniqueId);
-                    if ((tempData != null) && (type == typeof(CpuDynamicData)))
+                    existingData = _enumDataSA.GetValueOrDefault(enumDataKey);
+                    if ((existingData != null) && (type == typeof(CpuDynamicData)))
                     {
-                        GetSystemBaseProperties(tempData, message);
+                        GetSystemBaseProperties(existingData, message);
 
-                        UpdateSysPropertyInfo(type, tempData);
+                        UpdateSysPropertyInfo(type, existingData);
 
                         // Only the CPU dynamic data splits its "Processors" property into per-core
                         // child devices.
-                        SetCpuHierarachy(tempData);
+                        SetCpuHierarachy(existingData);
                     }
-                    else if (tempData != null)
+                    else if (existingData != null)
                     {
-                        GetSystemBaseProperties(tempData, message);
+                        GetSystemBaseProperties(existingData, message);
 
-                        UpdateSysPropertyInfo(type, tempData);
+                        UpdateSysPropertyInfo(type, existingData);
                     }
                 }
-                else if (count != -1)
+                else if (commodityIndex != -1)
                 {
                     var enumData = new EnumerationData
                     {
@@ -664,7 +664,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     }
                     else
                     {
-                        SetOtherTypesInfo(enumData, message, itemId, type, count);
+                        SetOtherTypesInfo(enumData, message, itemId, type, commodityIndex);
                     }
                 }
                 else
@@ -748,8 +748,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             if (fieldValue != null)
             {
-                string inData = fieldValue.GetType().ToString();
-                GetdataType(prop, inData);
+                string typeName = fieldValue.GetType().ToString();
+                GetdataType(prop, typeName);
             }
 
             prop.Value ??= new List<string>();
@@ -763,7 +763,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             return Tuple.Create(fieldName, fieldValue);
         }
 
-        internal static void GetdataType(Property prop, string inData)
+        internal static void GetdataType(Property prop, string typeName)
         {
             try
             {
@@ -772,7 +772,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // String.
                 for (int count = 0; count < 14; count++)
                 {
-                    if (inData.Contains(GetEnumDescription((PropertyType)count), StringComparison.InvariantCultureIgnoreCase))
+                    if (typeName.Contains(GetEnumDescription((PropertyType)count), StringComparison.InvariantCultureIgnoreCase))
                     {
                         prop.DataType = (PropertyType)count;
                         return;
@@ -996,27 +996,27 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 if (enumData.Properties.ElementAt(count).Key == dataPropertySearch && _enumBaseDataSA.Count != 0)
                 {
-                    var tempProp = enumData.Properties.ElementAt(count).CloneClassMembers();
-                    tempProp.DataType = PropertyType.Uint64;
+                    var countProp = enumData.Properties.ElementAt(count).CloneClassMembers();
+                    countProp.DataType = PropertyType.Uint64;
 
                     #region Switch-Case             
                     switch (dataPropertySearch)
                     {
                         case "NumberOfLogicalProcessors":
-                            tempProp.Name = "Total number of Logical Processors";
-                            tempProp.Key = "CPUCount";
+                            countProp.Name = "Total number of Logical Processors";
+                            countProp.Key = "CPUCount";
                             break;
                         case "TotalPciDevices":
-                            tempProp.Key = "PciDevCount";
-                            tempProp.Name = "Total Pci Devices Count";
+                            countProp.Key = "PciDevCount";
+                            countProp.Name = "Total Pci Devices Count";
                             break;
                         case "TotalCapacityInBytes":
-                            tempProp.Key = "TotalMemory";
-                            tempProp.Name = "RAM";
+                            countProp.Key = "TotalMemory";
+                            countProp.Name = "RAM";
                             break;
                     }
                     #endregion
-                    _enumBaseDataSA.ElementAt(0).Value.Properties.Add(tempProp);
+                    _enumBaseDataSA.ElementAt(0).Value.Properties.Add(countProp);
                     break;
                 }
             }
@@ -1256,14 +1256,14 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             EditResults(result, enumerationData.DeviceType, out oldIndexValue);
             while (dataGet.Properties != null && dataCounter != dataGet.Properties.Count)
             {
-                var dataGot = dataGet.Properties.ElementAt(dataCounter).Name;
+                var propertyName = dataGet.Properties.ElementAt(dataCounter).Name;
                 var dataCounterInternal = 0;
-                var propDataCmp = dataGet.Properties.ElementAt(dataCounter).Value;
+                var propertyValues = dataGet.Properties.ElementAt(dataCounter).Value;
                 var propertyType = dataGet.Properties.ElementAt(dataCounter).DataType;
                 // For DIMMs, swaps the raw form factor code for its display name in the source
                 // list itself, so the source data is changed.
-                FormatPropertyValues(dataGet, dataGot, propDataCmp);
-                var isModificationRequired = IsModificationRequired(enumerationData, result, dataCounterInternal, dataGot, propDataCmp, propertyType);
+                FormatPropertyValues(dataGet, propertyName, propertyValues);
+                var isModificationRequired = IsModificationRequired(enumerationData, result, dataCounterInternal, propertyName, propertyValues, propertyType);
 
                 if (!isModificationRequired)
                 {
@@ -1279,8 +1279,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
         }
 
-        private static bool IsModificationRequired(EnumerationData enumerationData, List<DataUnitConvertReference> result, int dataCounterInternal, string dataGot,
-            List<string> propDataCmp, PropertyType propertyType)
+        private static bool IsModificationRequired(EnumerationData enumerationData, List<DataUnitConvertReference> result, int dataCounterInternal, string propertyName,
+            List<string> propertyValues, PropertyType propertyType)
         {
             var modificationRequired = false;
             while (result != null && dataCounterInternal != result.Count)
@@ -1289,14 +1289,14 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 var resultDataPointName = result.ElementAt(dataCounterInternal).DataPointName;
                 // Every rule with the same proto name adds its own converted property, so one
                 // source property can produce several outputs.
-                if (EqualsIgnoreCase(resultDataName, dataGot))
+                if (EqualsIgnoreCase(resultDataName, propertyName))
                 {
                     var newProp = new Property() { Value = new List<string>() };
                     newProp.Name = resultDataPointName;
                     newProp.Key = result[dataCounterInternal].Key ?? resultDataPointName;
                     newProp.DataType = propertyType;
                     var units = result.ElementAt(dataCounterInternal).CurrentUnit + "to" + result.ElementAt(dataCounterInternal).RequiredUnit;
-                    foreach (string item in propDataCmp)
+                    foreach (string item in propertyValues)
                     {
                         CheckAndAddConversionData(units, item, newProp);
                     }
@@ -1332,12 +1332,12 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 newProp.DataType = PropertyType.String;
             }
         }
-        private static void FormatPropertyValues(EnumerationData dataGet, string dataGot, List<string> propDataCmp)
+        private static void FormatPropertyValues(EnumerationData dataGet, string propertyName, List<string> propertyValues)
         {
-            if ((dataGet.DeviceType == CommodityType.Dimm) && dataGot.Equals(DimmFormFactorFormatKey, StringComparison.InvariantCultureIgnoreCase) && propDataCmp != null && propDataCmp.Count > 0)
+            if ((dataGet.DeviceType == CommodityType.Dimm) && propertyName.Equals(DimmFormFactorFormatKey, StringComparison.InvariantCultureIgnoreCase) && propertyValues != null && propertyValues.Count > 0)
             {
-                propDataCmp.Add(_dimmFormFactor.GetValueOrDefault(propDataCmp[0].ToUpperInvariant()));
-                propDataCmp.RemoveAt(0);
+                propertyValues.Add(_dimmFormFactor.GetValueOrDefault(propertyValues[0].ToUpperInvariant()));
+                propertyValues.RemoveAt(0);
             }
         }
 
@@ -1354,16 +1354,16 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 if (_unitConvertPropertyFields.TryGetValue(commodity, out var value))
                 {
-                    var resultDataTemp = value.FirstOrDefault(item => EqualsIgnoreCase(item.ProtoName, "DeviceID"));
+                    var deviceIdRule = value.FirstOrDefault(item => EqualsIgnoreCase(item.ProtoName, "DeviceID"));
                     // Throws when result is null, that is, when the commodity has no rules while
                     // the device is a Keyboard or Mouse.
-                    var indexTemp = result.FindIndex(0, result.Count, item => EqualsIgnoreCase(item.ProtoName, "DeviceID"));
-                    if (resultDataTemp != null && indexTemp > -1)
+                    var deviceIdIndex = result.FindIndex(0, result.Count, item => EqualsIgnoreCase(item.ProtoName, "DeviceID"));
+                    if (deviceIdRule != null && deviceIdIndex > -1)
                     {
                         oldIndexValue.modifySourceAlert = true;
-                        oldIndexValue.index = indexTemp;
-                        oldIndexValue.sourceDataPointName = result[indexTemp].DataPointName;
-                        result[indexTemp].DataPointName = resultDataTemp.DataPointName;
+                        oldIndexValue.index = deviceIdIndex;
+                        oldIndexValue.sourceDataPointName = result[deviceIdIndex].DataPointName;
+                        result[deviceIdIndex].DataPointName = deviceIdRule.DataPointName;
                     }
                 }
             }
@@ -1479,35 +1479,35 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             };
 
             int sysCount = 0;
-            var tempProp = new Property() { DataType = PropertyType.String, Name = "MB Eppid", Key = "OEMePPID" };
-            tempProp.Value = new List<string>();
+            var oemProp = new Property() { DataType = PropertyType.String, Name = "MB Eppid", Key = "OEMePPID" };
+            oemProp.Value = new List<string>();
             // Dereferences enumData without a null check, although PPID above uses "?.".
-            tempProp.Value.Add(enumData.PPID);
-            enumDataOEM.Properties.Add(tempProp);
+            oemProp.Value.Add(enumData.PPID);
+            enumDataOEM.Properties.Add(oemProp);
             while (sysEnumData != null && sysEnumData.Properties.Count != sysCount)
             {
                 // The service tag is reused as the OEM model, the serial number, the system ID and
                 // the DeviceId of the system node.
                 if (sysEnumData.Properties.ElementAt(sysCount).Value.Count > 0 && sysEnumData.Properties.ElementAt(sysCount).Key == "ServiceTag")
                 {
-                    tempProp = new Property() { DataType = PropertyType.String, Name = "Service Tag", Key = "OEMServiceTag" };
-                    tempProp.Value = new List<string>();
-                    tempProp.Value.Add(sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0));
-                    enumDataOEM.Properties.Add(tempProp);
+                    oemProp = new Property() { DataType = PropertyType.String, Name = "Service Tag", Key = "OEMServiceTag" };
+                    oemProp.Value = new List<string>();
+                    oemProp.Value.Add(sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0));
+                    enumDataOEM.Properties.Add(oemProp);
 
                     enumDataOEM.Model = sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0);
 
-                    tempProp = new Property() { DataType = PropertyType.String, Name = "Serial Number", Key = "OEMSerial" };
-                    tempProp.Value = new List<string>();
-                    tempProp.Value.Add(sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0));
-                    enumDataOEM.Properties.Add(tempProp);
+                    oemProp = new Property() { DataType = PropertyType.String, Name = "Serial Number", Key = "OEMSerial" };
+                    oemProp.Value = new List<string>();
+                    oemProp.Value.Add(sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0));
+                    enumDataOEM.Properties.Add(oemProp);
 
                     sysEnumData.DeviceId = sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0);
 
-                    tempProp = new Property() { DataType = PropertyType.String, Name = "Internal: OEMSystemID", Key = "OEMSystemID" };
-                    tempProp.Value = new List<string>();
-                    tempProp.Value.Add(sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0));
-                    enumDataOEM.Properties.Add(tempProp);
+                    oemProp = new Property() { DataType = PropertyType.String, Name = "Internal: OEMSystemID", Key = "OEMSystemID" };
+                    oemProp.Value = new List<string>();
+                    oemProp.Value.Add(sysEnumData.Properties.ElementAt(sysCount).Value.ElementAt(0));
+                    enumDataOEM.Properties.Add(oemProp);
                 }
                 sysCount++;
             }
@@ -1559,10 +1559,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                 {
                     var dimmProp = _enumBaseDataSA.ElementAt(0).Value.Properties.ElementAt(dimmCounter);
-                    var tempData = int.Parse(dimmProp.Value.ElementAt(0));
-                    tempData++;
+                    var dimmCount = int.Parse(dimmProp.Value.ElementAt(0));
+                    dimmCount++;
                     dimmProp.Value.Clear();
-                    dimmProp.Value.Add(tempData.ToString());
+                    dimmProp.Value.Add(dimmCount.ToString());
                     retStatus = true;
                 }
                 dimmCounter++;
@@ -1595,10 +1595,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     if (_enumBaseDataSA.ElementAt(0).Value.Properties.ElementAt(storageCounter).Key == "HDDCount")
                     {
                         var storageProp = _enumBaseDataSA.ElementAt(0).Value.Properties.ElementAt(storageCounter);
-                        var tempData = int.Parse(storageProp.Value.ElementAt(0));
-                        tempData++;
+                        var storageCount = int.Parse(storageProp.Value.ElementAt(0));
+                        storageCount++;
                         storageProp.Value.Clear();
-                        storageProp.Value.Add(tempData.ToString());
+                        storageProp.Value.Add(storageCount.ToString());
                         storageFound = true;
                         break;
                     }
@@ -1607,10 +1607,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                 if (!storageFound)
                 {
-                    var tempProp = StorageCountCreate();
+                    var storageProp = StorageCountCreate();
                     if (_enumBaseDataSA.Count != 0)
                     {
-                        _enumBaseDataSA.ElementAt(0).Value.Properties.Add(tempProp);
+                        _enumBaseDataSA.ElementAt(0).Value.Properties.Add(storageProp);
                     }
                 }
             }
@@ -1896,9 +1896,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             {
                 // The clone is stored as the system node, and the OEM node reads its service tag
                 // from that clone.
-                EnumerationData tempEnum = enumData.CloneClassMembers();
-                _enumBaseDataSA.Add("SystemInfo" + itemId, tempEnum);
-                EnumerationData oemInfo = GetOEMInfo(tempEnum, enumData);
+                EnumerationData systemData = enumData.CloneClassMembers();
+                _enumBaseDataSA.Add("SystemInfo" + itemId, systemData);
+                EnumerationData oemInfo = GetOEMInfo(systemData, enumData);
                 try
                 {
                     _collateMutex.WaitOne(10000);

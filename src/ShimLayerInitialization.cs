@@ -171,15 +171,15 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // Each line of the reference table is one conversion entry. The table is loaded
                 // anew, so a second instance does not append every entry again.
                 ShimLayerHelper._unitConvertPropertyFields.Clear();
-                String[] outfilteredDataPoint = DataRefernece.UnitConvertReference.Split(Environment.NewLine);
-                foreach (String item in outfilteredDataPoint)
+                String[] lines = DataRefernece.UnitConvertReference.Split(Environment.NewLine);
+                foreach (String item in lines)
                 {
                     // Fields 0 to 5 are required, and field 6 is optional and becomes null when
                     // absent. For example, a line with six fields "a,b,c,d,e,f" is stored under
                     // key "a" with Key set to null. A line with fewer than six fields throws,
                     // stops the load, and keeps the entries added before it.
-                    String[] outSplitted = item.Split(",");
-                    String dataKey = outSplitted[0];
+                    String[] fields = item.Split(",");
+                    String dataKey = fields[0];
                     // Lines that share the same first field are grouped into one list, in table
                     // order. A repeated key appends rather than replaces.
                     if (!ShimLayerHelper._unitConvertPropertyFields.TryGetValue(dataKey, out var unitConvertList))
@@ -190,12 +190,12 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                     unitConvertList.Add(new DataUnitConvertReference()
                     {
-                        DataPointName = outSplitted[1],
-                        ProtoName = outSplitted[2],
-                        CurrentUnit = outSplitted[3],
-                        RequiredUnit = outSplitted[4],
-                        UnitDataType = outSplitted[5],
-                        Key = outSplitted.ElementAtOrDefault(6)
+                        DataPointName = fields[1],
+                        ProtoName = fields[2],
+                        CurrentUnit = fields[3],
+                        RequiredUnit = fields[4],
+                        UnitDataType = fields[5],
+                        Key = fields.ElementAtOrDefault(6)
                     });
                 }
             }

@@ -296,8 +296,8 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 {
                     // Dequeue throws on an empty queue (for example after ClearProgressData). The
                     // catch below logs that and drops the event.
-                    ProgressUpdate? percent = ProgressUpdateQueue.Dequeue();
-                    if (percent == null)
+                    ProgressUpdate? progressUpdate = ProgressUpdateQueue.Dequeue();
+                    if (progressUpdate == null)
                     {
                         _logger.Error("Diag_ProgressChanged: Received NULL progress update");
                         return;
@@ -307,38 +307,38 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     // caller sees cannot change afterwards.
                     if (diagProgress.DiagProgress.Progress == 100)
                     {
-                        _logger.Warning($"Diag_ProgressChanged Already reported 100% to SA. Ignoring the new progress update: {percent.OverallProgress}% {percent.DeviceId} {percent.TestKey} {percent.Progress}%");
+                        _logger.Warning($"Diag_ProgressChanged Already reported 100% to SA. Ignoring the new progress update: {progressUpdate.OverallProgress}% {progressUpdate.DeviceId} {progressUpdate.TestKey} {progressUpdate.Progress}%");
                         return;
                     }
 
                     // In test mode, a configured error injection for this test name replaces the
                     // result, result key and status code before anything else reads them.
-                    if (ErrorInjectionImpl._isTestModeON && percent.TestName != null)
+                    if (ErrorInjectionImpl._isTestModeON && progressUpdate.TestName != null)
                     {
-                        var test = ErrorInjectionImpl.errorInjectionData.FirstOrDefault(errInject => errInject.Key.Equals(percent.TestName, StringComparison.OrdinalIgnoreCase));
+                        var test = ErrorInjectionImpl.errorInjectionData.FirstOrDefault(errInject => errInject.Key.Equals(progressUpdate.TestName, StringComparison.OrdinalIgnoreCase));
                         if (test.Key != null)
                         {
-                            percent.Result = (ResultType)test.Value.Result;
-                            percent.ResultKey = Enum.GetName(test.Value.Result);
-                            percent.StatusCode = test.Value.ErrorCode;
+                            progressUpdate.Result = (ResultType)test.Value.Result;
+                            progressUpdate.ResultKey = Enum.GetName(test.Value.Result);
+                            progressUpdate.StatusCode = test.Value.ErrorCode;
                         }
                     }
 
                     // Missing fields get defaults so the steps below can use .Value safely. A
                     // missing completion flag is taken as true only when the result is Completed.
-                    percent.Progress ??= 0;
-                    percent.OverallProgress ??= 0;
-                    percent.TestKey ??= string.Empty;
-                    percent.DeviceId ??= string.Empty;
-                    percent.IsDiagnosticCompleted ??= percent.Result == ResultType.Completed;
+                    progressUpdate.Progress ??= 0;
+                    progressUpdate.OverallProgress ??= 0;
+                    progressUpdate.TestKey ??= string.Empty;
+                    progressUpdate.DeviceId ??= string.Empty;
+                    progressUpdate.IsDiagnosticCompleted ??= progressUpdate.Result == ResultType.Completed;
 
                     if (!_isDerivedScriptRunning)
                     {
-                        UpdateDiagProgressPercent(percent.OverallProgress.Value);
+                        UpdateDiagProgressPercent(progressUpdate.OverallProgress.Value);
                     }
 
-                    UpdateTestProgress(percent, diagProgress.DiagProgress);
-                    UpdateStatusIfCompleted(percent, diagProgress.DiagProgress);
+                    UpdateTestProgress(progressUpdate, diagProgress.DiagProgress);
+                    UpdateStatusIfCompleted(progressUpdate, diagProgress.DiagProgress);
 
                     if (diagProgress.DiagProgress.Progress == 100)
                     {
@@ -352,7 +352,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                     // Removal happens after the report, so the caller still sees the device at 100
                     // once before it leaves the running list.
-                    diagProgress.DiagProgress.DevicesRunning.RemoveAll(test => percent.Progress.GetValueOrDefault() == 100 && test.DeviceItemId == percent.DeviceId);
+                    diagProgress.DiagProgress.DevicesRunning.RemoveAll(test => progressUpdate.Progress.GetValueOrDefault() == 100 && test.DeviceItemId == progressUpdate.DeviceId);
                 }
                 catch (Exception ex)
                 {
@@ -361,67 +361,67 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
         }
 
-        private static void UpdateTestProgress(ProgressUpdate percent, DiagnosticProgress diagProgress)
+        private static void UpdateTestProgress(ProgressUpdate progressUpdate, DiagnosticProgress diagProgress)
         {
-            if (string.IsNullOrEmpty(percent.TestKey))
+            if (string.IsNullOrEmpty(progressUpdate.TestKey))
             {
-                _logger.Debug($"{nameof(Diag_ProgressChanged)}: ProgressUpdate doesn't have TestKey set. {percent.DeviceId}");
+                _logger.Debug($"{nameof(Diag_ProgressChanged)}: ProgressUpdate doesn't have TestKey set. {progressUpdate.DeviceId}");
                 return;
             }
 
             // A running entry is identified by test key plus device id; later updates for the same
             // pair overwrite it instead of adding a new entry.
-            DeviceUnderTest? test = diagProgress.DevicesRunning.Find(subTest => subTest.TestKey == percent.TestKey && subTest.DeviceItemId == percent.DeviceId);
+            DeviceUnderTest? test = diagProgress.DevicesRunning.Find(subTest => subTest.TestKey == progressUpdate.TestKey && subTest.DeviceItemId == progressUpdate.DeviceId);
             if (test == null)
             {
                 DeviceUnderTest deviceUnderTest = new()
                 {
-                    Progress = percent.Progress.Value,
-                    TestName = percent.TestName,
-                    TestKey = percent.TestKey,
-                    DeviceItemId = percent.DeviceId
+                    Progress = progressUpdate.Progress.Value,
+                    TestName = progressUpdate.TestName,
+                    TestKey = progressUpdate.TestKey,
+                    DeviceItemId = progressUpdate.DeviceId
                 };
                 diagProgress.DevicesRunning.Add(deviceUnderTest);
             }
             else
             {
-                test.Progress = percent.Progress.Value;
-                test.TestName = percent.TestName;
-                test.TestKey = percent.TestKey;
-                test.DeviceItemId = percent.DeviceId;
+                test.Progress = progressUpdate.Progress.Value;
+                test.TestName = progressUpdate.TestName;
+                test.TestKey = progressUpdate.TestKey;
+                test.DeviceItemId = progressUpdate.DeviceId;
             }
 
-            if (percent.Progress.GetValueOrDefault() == 100)
+            if (progressUpdate.Progress.GetValueOrDefault() == 100)
             {
-                OnSubTestCompleted(percent);
+                OnSubTestCompleted(progressUpdate);
             }
         }
 
-        private static void OnSubTestCompleted(ProgressUpdate percent)
+        private static void OnSubTestCompleted(ProgressUpdate progressUpdate)
         {
             // The key is "DeviceId,TestKey,REKey". Later code splits on commas and takes the first
             // field as the device id. A repeated completion for the same key overwrites the stored
             // result instead of adding a second one.
-            string key = $"{percent.DeviceId},{percent.TestKey},{percent.REKey}";
-            Result result = ConvertType(percent.Result);
+            string key = $"{progressUpdate.DeviceId},{progressUpdate.TestKey},{progressUpdate.REKey}";
+            Result result = ConvertType(progressUpdate.Result);
             if (_completedSubTests.TryGetValue(key, out var prevTest))
             {
-                prevTest.CustomerErrorCode = percent.StatusCode;
-                prevTest.REKey = percent.REKey;
+                prevTest.CustomerErrorCode = progressUpdate.StatusCode;
+                prevTest.REKey = progressUpdate.REKey;
                 prevTest.Result = result;
-                prevTest.Duration = percent.Duration != null ? percent.Duration.ToTimeSpan() : TimeSpan.Zero;
-                prevTest.StartTime = percent.StartTime != null ? percent.StartTime.ToDateTime() : DateTime.MinValue;
+                prevTest.Duration = progressUpdate.Duration != null ? progressUpdate.Duration.ToTimeSpan() : TimeSpan.Zero;
+                prevTest.StartTime = progressUpdate.StartTime != null ? progressUpdate.StartTime.ToDateTime() : DateTime.MinValue;
             }
             else
             {
                 TestResult testResult = new TestResult()
                 {
-                    TestName = percent.TestName,
-                    TestKey = percent.TestKey,
-                    CustomerErrorCode = percent.StatusCode,
-                    REKey = percent.REKey,
-                    StartTime = percent.StartTime != null ? percent.StartTime.ToDateTime() : DateTime.MinValue,
-                    Duration = percent.Duration != null ? percent.Duration.ToTimeSpan() : TimeSpan.Zero,
+                    TestName = progressUpdate.TestName,
+                    TestKey = progressUpdate.TestKey,
+                    CustomerErrorCode = progressUpdate.StatusCode,
+                    REKey = progressUpdate.REKey,
+                    StartTime = progressUpdate.StartTime != null ? progressUpdate.StartTime.ToDateTime() : DateTime.MinValue,
+                    Duration = progressUpdate.Duration != null ? progressUpdate.Duration.ToTimeSpan() : TimeSpan.Zero,
                     Result = result,
                 };
                 _completedSubTests.Add(key, testResult);
@@ -458,9 +458,9 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             return resultType == ResultType.InvalidResult ? Result.InvalidResult : (Result)resultType;
         }
 
-        private static void UpdateStatusIfCompleted(ProgressUpdate percent, DiagnosticProgress diagProgress)
+        private static void UpdateStatusIfCompleted(ProgressUpdate progressUpdate, DiagnosticProgress diagProgress)
         {
-            if(percent.IsDiagnosticCompleted != true)
+            if(progressUpdate.IsDiagnosticCompleted != true)
             {
                 return;
             }
@@ -470,20 +470,20 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
             // The PCI and USB status tests report each device as its own result. Every other test
             // is reported as one device holding all of its finished sub-tests.
-            if (percent.TestKey is PciStatusDiagTestKey or USBStatusDiagTestKey)
+            if (progressUpdate.TestKey is PciStatusDiagTestKey or USBStatusDiagTestKey)
             {
-                OnStatusDiagnosticCompleted(percent.TestKey, completedDevices, completedTestKeys);
+                OnStatusDiagnosticCompleted(progressUpdate.TestKey, completedDevices, completedTestKeys);
             }
             else
             {
                 // completedDevices[0] below always refers to this entry, because nothing else is
                 // added to the list on this branch.
-                completedDevices.Add(new DeviceResults { DeviceItemID = percent.DeviceId, Result = ConvertType(percent.Result), Tests = new List<TestResult>() });
+                completedDevices.Add(new DeviceResults { DeviceItemID = progressUpdate.DeviceId, Result = ConvertType(progressUpdate.Result), Tests = new List<TestResult>() });
                 foreach (var subTest in _completedSubTests)
                 {
                     var split = subTest.Key.Split(",");
                     var deviceId = split[0];
-                    if (deviceId == percent.DeviceId)
+                    if (deviceId == progressUpdate.DeviceId)
                     {
                         completedDevices[0].Tests.Add(subTest.Value);
                         diagProgress.DevicesRunning.RemoveAll(test => test.TestKey == subTest.Value.TestKey && test.DeviceItemId == deviceId);
@@ -501,7 +501,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             diagProgress.DevicesCompleted.AddRange(completedDevices);
 
             UpdateTestResult(completedDevices);
-            UpdateOverallProgress(percent.OverallProgress.Value, percent.TestKey);
+            UpdateOverallProgress(progressUpdate.OverallProgress.Value, progressUpdate.TestKey);
             UpdateOverallScriptDetail(diagProgress);
         }
 
@@ -708,19 +708,19 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             try
             {
-                string aaDir = FolderPath.GetFolderPath(EFeaurePath.ClientScript, programDataDir);
+                string scriptDir = FolderPath.GetFolderPath(EFeaurePath.ClientScript, programDataDir);
 
                 if (string.IsNullOrWhiteSpace(arg.FileName))
                 {
                     throw new ShimException("FileName field is not set", ShimErrorCode.InvalidScriptFileName);
                 }
-                string configFile = Path.Combine(aaDir, arg.FileName);
-                string hashFileName = Path.Combine(aaDir, HashValidationFileName);
+                string configFile = Path.Combine(scriptDir, arg.FileName);
+                string hashFileName = Path.Combine(scriptDir, HashValidationFileName);
 
                 // The trailing separator makes a sibling folder whose name starts with the script
                 // folder's name fail the check. An empty folder path resolves against the current
                 // directory.
-                string scriptRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(string.IsNullOrEmpty(aaDir) ? "." : aaDir)) + Path.DirectorySeparatorChar;
+                string scriptRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(string.IsNullOrEmpty(scriptDir) ? "." : scriptDir)) + Path.DirectorySeparatorChar;
                 if (!Path.GetFullPath(configFile).StartsWith(scriptRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new ShimException("Script config file '" + arg.FileName + "' is outside the script folder", ShimErrorCode.InvalidScriptFileName);
