@@ -698,10 +698,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 var systemData = ShimLayerHelper._enumBaseDataSA.ElementAt(0).Value;
                 systemData.Devices = ShimLayerHelper._enumDataConverted.Select(item => item.Value).ToList();
 
-                ShimLayerHelper.CheckandCorrectDateTimeValue(systemData.Properties?.Where(item => item.DataType == PropertyType.DateTime));
+                ShimLayerHelper.CheckAndCorrectDateTimeValue(systemData.Properties?.Where(item => item.DataType == PropertyType.DateTime));
                 // These steps run in this order; partitions are nested under drives last, after
                 // device types have been corrected by capability and name.
-                MergeAdditionalDevicesAsSubDevies(systemData);
+                MergeAdditionalDevicesAsSubDevices(systemData);
                 ShimLayerHelper.RemoveProperties(systemData);
                 ConsolidateOsFilteredSysInfoData(systemData);
                 ShimLayerHelper.UpdateDeviceTypesByCapability(systemData);
@@ -780,7 +780,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             operatingSystemData.Devices = new List<EnumerationData> { softwareData, startupSettingData };
         }
 
-        private static void MergeAdditionalDevicesAsSubDevies(EnumerationData system)
+        private static void MergeAdditionalDevicesAsSubDevices(EnumerationData system)
         {
             var typesToMerge = new List<CommodityType> { CommodityType.CPU, CommodityType.PagingFileInfo }
                 .Where(type => system.Devices.Count(device => device.DeviceType == type) > 1);
@@ -958,7 +958,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         {
             if (updateBase)
             {
-                ShimLayerHelper.FillCapablityFromProperty(enumData);
+                ShimLayerHelper.FillCapabilityFromProperty(enumData);
                 operatingSystemEnumData.Devices.Add(enumData);
             }
         }
@@ -1110,7 +1110,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                         // the same id is dropped.
                         if (!ShimLayerHelper._enumDataSA.ContainsKey(ShimLayerHelper._commodityTypes[commodityIndex] + itemId))
                         {
-                            ShimLayerHelper.FillCapablityFromProperty(enumData);
+                            ShimLayerHelper.FillCapabilityFromProperty(enumData);
                             ShimLayerHelper._enumDataSA.Add(ShimLayerHelper._commodityTypes[commodityIndex] + itemId, enumData);
                         }
                     }
@@ -1256,7 +1256,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 if (repeatedFieldValue != null)
                 {
                     var dataType = repeatedFieldValue.GetType().ToString();
-                    ShimLayerHelper.GetdataType(prop, dataType);
+                    ShimLayerHelper.GetDataType(prop, dataType);
                 }
 
                 prop.Value ??= new List<string>();
@@ -1361,7 +1361,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 if (fieldValue != null)
                 {
                     var dataType = fieldValue.GetType().ToString();
-                    ShimLayerHelper.GetdataType(prop, dataType);
+                    ShimLayerHelper.GetDataType(prop, dataType);
 
                     if (prop.Value == null)
                     {

@@ -119,7 +119,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 ShimLayerHelper.ConvertSystemProperties();
                 ShimLayerHelper.ConvertUnitDataType();
                 //Logic Here To clear <None> item
-                ShimLayerHelper.CheckandCorrectDateTimeValue(ShimLayerHelper._enumBaseDataSA.ElementAt(0).Value.Properties?.Where(item => item.DataType == PropertyType.DateTime));
+                ShimLayerHelper.CheckAndCorrectDateTimeValue(ShimLayerHelper._enumBaseDataSA.ElementAt(0).Value.Properties?.Where(item => item.DataType == PropertyType.DateTime));
                 ShimLayerHelper.RemoveProperties(ShimLayerHelper._enumBaseDataSA.ElementAt(0).Value);
                 ShimLayerHelper.UpdateDeviceTypesByCapability(ShimLayerHelper._enumBaseDataSA.ElementAt(0).Value);
                 ShimLayerHelper.UpdateDeviceTypesByName(ShimLayerHelper._enumBaseDataSA.ElementAt(0).Value);
@@ -488,10 +488,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     // after it.
                     if (item.DeviceItemId == "OperatingSystem")
                     {
-                        ExtractEnitityData("UnexpectedShutdownEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
-                        ExtractEnitityData("ApplicationCrashEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
-                        ExtractEnitityData("ApplicationHangEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
-                        ExtractEnitityData("BsodEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
+                        ExtractEntityData("UnexpectedShutdownEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
+                        ExtractEntityData("ApplicationCrashEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
+                        ExtractEntityData("ApplicationHangEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
+                        ExtractEntityData("BsodEvent", item, fullSysInfos.LastOrDefault()?.AlertDetails);
                         break;
                     }
                 }
@@ -542,7 +542,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         /// AlertDetails, then removes that event node so it does not reappear in the OS software
         /// tree.
         /// </summary>
-        private static void ExtractEnitityData(string entity, EnumerationData dataCollection, List<AlertDetails> alertData)
+        private static void ExtractEntityData(string entity, EnumerationData dataCollection, List<AlertDetails> alertData)
         {
             // Assumes a BaseSoftwaresInfo child with a non-null Devices list exists. When it does
             // not, this throws.

@@ -78,7 +78,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
         }
 
         internal static DiagTopLevel _diagTestData { get; set; } = new DiagTopLevel();
-        internal static readonly object _clientSDKSingleton = new();
+        internal static readonly object _sdkInitializeEventLock = new();
         internal static readonly object _tasksCreateLock = new();
         /// <summary>
         /// Guards CollateData, whose check, merge and add on _enumDataSA must not interleave with
@@ -512,7 +512,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             return name;
         }
 
-        internal static void CheckandCorrectDateTimeValue(IEnumerable<Property> dateTimeProperties)
+        internal static void CheckAndCorrectDateTimeValue(IEnumerable<Property> dateTimeProperties)
         {
             if (dateTimeProperties == null)
             {
@@ -638,7 +638,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
 
                         // Only the CPU dynamic data splits its "Processors" property into per-core
                         // child devices.
-                        SetCpuHierarachy(existingData);
+                        SetCpuHierarchy(existingData);
                     }
                     else if (existingData != null)
                     {
@@ -749,7 +749,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             if (fieldValue != null)
             {
                 string typeName = fieldValue.GetType().ToString();
-                GetdataType(prop, typeName);
+                GetDataType(prop, typeName);
             }
 
             prop.Value ??= new List<string>();
@@ -763,7 +763,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             return Tuple.Create(fieldName, fieldValue);
         }
 
-        internal static void GetdataType(Property prop, string typeName)
+        internal static void GetDataType(Property prop, string typeName)
         {
             try
             {
@@ -783,7 +783,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             catch { }
         }
 
-        internal static void FillCapablityFromProperty(EnumerationData enumData)
+        internal static void FillCapabilityFromProperty(EnumerationData enumData)
         {
             foreach (var prop in enumData.Properties)
             {
@@ -812,7 +812,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     ExtractDimmCount(enumData);
                     break;
                 case "PhysicalDiskStaticInfo":
-                    ExtraxtStorageCount(enumData);
+                    ExtractStorageCount(enumData);
                     break;
                 // Every BSOD event gets the same fixed set of four troubleshooting tips.
                 case "BsodEvent":
@@ -852,7 +852,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     {
                         // The returned name is carried to the next repeated field, so consecutive
                         // fields can tell whether they continue the same property group.
-                        currRepeatedFieldName = HandleRepatedBaseProperties(enumData, currRepeatedFieldName, repeatedFieldValues, field);
+                        currRepeatedFieldName = HandleRepeatedBaseProperties(enumData, currRepeatedFieldName, repeatedFieldValues, field);
                     }
                 }
                 else
@@ -866,7 +866,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
         }
 
-        private static string HandleRepatedBaseProperties(EnumerationData enumData, string currRepeatedFieldName, IList repeatedFieldValues, FieldDescriptor field)
+        private static string HandleRepeatedBaseProperties(EnumerationData enumData, string currRepeatedFieldName, IList repeatedFieldValues, FieldDescriptor field)
         {
             foreach (var repeatedFieldValue in repeatedFieldValues)
             {
@@ -874,33 +874,33 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 {
                     if (repeatedFieldValue is IMessage)
                     {
-                        currRepeatedFieldName = HandleRepatedBasePropertiesInt(enumData, currRepeatedFieldName, repeatedFieldValue, field);
+                        currRepeatedFieldName = HandleRepeatedBasePropertiesInt(enumData, currRepeatedFieldName, repeatedFieldValue, field);
                         // Each USB port entry is also collated as a device of its own, keyed by
                         // its DeviceInstanceId.
                         if (field.Name.Contains(UsbPortPropertyIdentifierKey, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            ConvertRepeatedPropertytoDevice(repeatedFieldValue, UsbPortPropertyIdentifierKey);
+                            ConvertRepeatedPropertyToDevice(repeatedFieldValue, UsbPortPropertyIdentifierKey);
                         }
                     }
                     else
                     {
-                        currRepeatedFieldName = HandleRepatedBasePropertyMessage(repeatedFieldValue, enumData, currRepeatedFieldName, field);
+                        currRepeatedFieldName = HandleRepeatedBasePropertyMessage(repeatedFieldValue, enumData, currRepeatedFieldName, field);
                     }
                 }
                 else
                 {
-                    currRepeatedFieldName = HandleRepatedBasePropertyMessageInt(repeatedFieldValue, enumData, currRepeatedFieldName, field);
+                    currRepeatedFieldName = HandleRepeatedBasePropertyMessageInt(repeatedFieldValue, enumData, currRepeatedFieldName, field);
                 }
             }
 
             return currRepeatedFieldName;
         }
 
-        private static string HandleRepatedBasePropertyMessage(object repeatedFieldValue, EnumerationData enumData, string currRepeatedFieldName, FieldDescriptor field)
+        private static string HandleRepeatedBasePropertyMessage(object repeatedFieldValue, EnumerationData enumData, string currRepeatedFieldName, FieldDescriptor field)
         {
             if (currRepeatedFieldName != string.Empty)
             {
-                currRepeatedFieldName = HandleRepatedBasePropertyMessageInt(repeatedFieldValue, enumData, currRepeatedFieldName, field);
+                currRepeatedFieldName = HandleRepeatedBasePropertyMessageInt(repeatedFieldValue, enumData, currRepeatedFieldName, field);
             }
             else
             {
@@ -911,7 +911,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             return currRepeatedFieldName;
         }
 
-        private static string HandleRepatedBasePropertiesInt(EnumerationData enumData, string currRepeatedFieldName, object repeatedFieldValue, FieldDescriptor field)
+        private static string HandleRepeatedBasePropertiesInt(EnumerationData enumData, string currRepeatedFieldName, object repeatedFieldValue, FieldDescriptor field)
         {
             // A repeated message field adds to the last property when that property was created
             // for this same field. Any other field starts a property of its own.
@@ -1112,7 +1112,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 if (dataGet.Properties != null)
                 {
                     enumerationData.Properties = new(dataGet.Properties);
-                    CheckandCorrectDateTimeValue(enumerationData.Properties?.Where(item => item.DataType == PropertyType.DateTime));
+                    CheckAndCorrectDateTimeValue(enumerationData.Properties?.Where(item => item.DataType == PropertyType.DateTime));
                 }
                 if (dataGet.Devices != null)
                 {
@@ -1248,7 +1248,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             int dataCounter = 0;
             (bool modifySourceAlert, int index, string sourceDataPointName) oldIndexValue;
             enumerationData.Properties = new();
-            CheckandCorrectDateTimeValue(dataGet.Properties?.Where(item => item.DataType == PropertyType.DateTime));
+            CheckAndCorrectDateTimeValue(dataGet.Properties?.Where(item => item.DataType == PropertyType.DateTime));
             var result = _unitConvertPropertyFields.GetValueOrDefault(commodity);
             // For Keyboard and Mouse, this temporarily renames the DeviceID rule in the shared
             // list. The original name is restored after the loop, so the shared reference data
@@ -1428,7 +1428,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
         }
 
-        private static void SetCpuHierarachy(EnumerationData result)
+        private static void SetCpuHierarchy(EnumerationData result)
         {
             try
             {
@@ -1539,7 +1539,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 }
             }
         }
-        private static void ExtraxtStorageCount(EnumerationData enumData)
+        private static void ExtractStorageCount(EnumerationData enumData)
         {
             for (int count = 0; enumData != null && enumData.Properties.Count != count; count++)
             {
@@ -1713,7 +1713,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 // The first entry collated for a key is kept, and later duplicates are dropped.
                 if (!_enumDataSA.ContainsKey(_commodityTypes[index] + itemId))
                 {
-                    FillCapablityFromProperty(enumData);
+                    FillCapabilityFromProperty(enumData);
                     _enumDataSA.Add(_commodityTypes[index] + itemId, enumData);
                 }
             }
@@ -1837,10 +1837,10 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             // Appends to the last property, which is the one created for the current repeated
             // field. Its type is inferred again from each value.
             enumData.Properties.LastOrDefault()?.Value.Add(repeatedFieldValue.ToString());
-            GetdataType(enumData.Properties.LastOrDefault(), repeatedFieldValue.GetType().ToString());
+            GetDataType(enumData.Properties.LastOrDefault(), repeatedFieldValue.GetType().ToString());
         }
 
-        private static void ConvertRepeatedPropertytoDevice(object repeatedFieldValue, string propertyIdentifier)
+        private static void ConvertRepeatedPropertyToDevice(object repeatedFieldValue, string propertyIdentifier)
         {
             if (propertyIdentifier == UsbPortPropertyIdentifierKey)
             {
@@ -1851,7 +1851,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             }
         }
 
-        private static string HandleRepatedBasePropertyMessageInt(object repeatedFieldValue, EnumerationData enumData, string currRepeatedFieldName, FieldDescriptor field)
+        private static string HandleRepeatedBasePropertyMessageInt(object repeatedFieldValue, EnumerationData enumData, string currRepeatedFieldName, FieldDescriptor field)
         {
             if (currRepeatedFieldName != string.Empty)
             {

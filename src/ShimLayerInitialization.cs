@@ -129,7 +129,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
             Logger.Info($"OnDtpAvailabilityChanged method triggered: {sender} {e.Status}");
 
             // The lock keeps Set and Reset from the two clients' notifications from interleaving.
-            lock (ShimLayerHelper._clientSDKSingleton)
+            lock (ShimLayerHelper._sdkInitializeEventLock)
             {
                 if (sender is IInstrumentationClientSdk)
                 {
