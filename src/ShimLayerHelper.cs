@@ -822,14 +822,12 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     prop.Key = "TroubleshootingSteps";
                     prop.DataType = PropertyType.String;
 
-                    #region property add to prop
                     CreateBsodTips(prop, new List<string> { "Scan your computer for viruses." }, BsodTipsData, null);
                     CreateBsodTips(prop, new List<string> { "Install driver updates available on the system manufacturer's website." }, new List<string> { "launch.web.page" },
                         new List<string> { "http://support.example/drivers" });
                     CreateBsodTips(prop, new List<string> { "Download and install updates and device drivers for your computer." }, new List<string> { "launch.web.page" },
                         new List<string> { "http://support.example/drivers" });
                     CreateBsodTips(prop, new List<string> { "Run a full set of syetem diagnostics to check your system health." }, new List<string> { "run.script" }, null);
-                    #endregion
                     enumData?.Properties.Add(prop);
                     break;
             }
@@ -999,7 +997,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     var countProp = enumData.Properties.ElementAt(count).CloneClassMembers();
                     countProp.DataType = PropertyType.Uint64;
 
-                    #region Switch-Case             
                     switch (dataPropertySearch)
                     {
                         case "NumberOfLogicalProcessors":
@@ -1015,7 +1012,6 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                             countProp.Name = "RAM";
                             break;
                     }
-                    #endregion
                     _enumBaseDataSA.ElementAt(0).Value.Properties.Add(countProp);
                     break;
                 }
